@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+namespace Melronex.Browser;
+
+public static class BrowserScripts
+{
+    public static string ReadText(string name)
+    {
+        // Resource names use dots for folders, so "Llm/x.js" becomes "Melronex.Browser.Llm.x.js".
+        string resource = "Melronex.Browser." + name.Replace('/', '.').Replace('\\', '.');
+        using Stream stream = typeof(BrowserScripts).Assembly.GetManifestResourceStream(resource)
+            ?? throw new InvalidOperationException("Embedded browser script not found: " + name);
+        using StreamReader reader = new(stream);
+        return reader.ReadToEnd();
+    }
+
+    public static string PromptRuntime()
+    {
+        using var manifest = JsonDocument.Parse(ReadText("Llm/prompt-manifest.json"));
+        string[] files = manifest.RootElement.GetProperty("scripts").EnumerateArray()
+            .Select(item => ReadText("Llm/" + item.GetString()))
+            .ToArray();
+        // Files run in manifest order inside one function scope, sharing melronex without adding
+        // page globals.
+        return "(() => {\nconst melronex = {};\n" + string.Join("\n", files) + "\n})();";
+    }
+
+    public static string HistoryInsert()
+    {
+        using var manifest = JsonDocument.Parse(ReadText("Llm/prompt-manifest.json"));
+        string[] files = manifest.RootElement.GetProperty("historyScripts").EnumerateArray()
+            .Select(item => ReadText("Llm/" + item.GetString()))
+            .ToArray();
+        // HistoryInsert.js follows return, so it must be one expression, and the whole script
+        // evaluates to it.
+        return "(() => {\nconst melronex = {};\n" + string.Join("\n", files) + "\nreturn " + ReadText("Llm/Common/HistoryInsert.js") + ";\n})();";
+    }
+}

@@ -1,0 +1,6 @@
+namespace Melronex.Browser;
+
+public partial class MainWindow
+{
+    private sealed partial record DomImageSnapshot;
+}
