@@ -149,6 +149,14 @@ public static class AiWorkspace
         return ParseCsv(text);
     }
     /// <summary>
+    /// ParseTable without throwing: false, with no rows, when the content is not a table.
+    /// </summary>
+    public static bool TryTable(string text, out List<string[]> rows)
+    {
+        try { rows = ParseTable(text); return true; }
+        catch (InvalidDataException) { rows = []; return false; }
+    }
+    /// <summary>
     /// Every field is quoted and inner quotes are doubled, so a"b becomes "a""b". Rows are joined
     /// with CRLF.
     /// </summary>

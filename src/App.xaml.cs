@@ -20,10 +20,10 @@ public partial class App : Application
         {
             if (!LicenseRuntime.Current.PaidFeatures) { r.SyncUserId = null; r.SyncServer = null; }
         };
-        DispatcherUnhandledException += (_, args) => SupportLog.Current.Write("UnhandledUiException", "Critical", ex: args.Exception);
-        AppDomain.CurrentDomain.UnhandledException += (_, args) => SupportLog.Current.Write("UnhandledException", "Critical", ex: args.ExceptionObject as Exception);
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) => SupportLog.Current.Write("UnobservedTaskException", "Error", ex: args.Exception);
-        SupportLog.Current.Write("ApplicationStarted", "Information", metadata: new
+        DispatcherUnhandledException += (_, args) => SupportLog.Current.Write("UnhandledUiException", "Critical", exception: args.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, args) => SupportLog.Current.Write("UnhandledException", "Critical", exception: args.ExceptionObject as Exception);
+        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) => SupportLog.Current.Write("UnobservedTaskException", "Error", exception: args.Exception);
+        SupportLog.Current.Write("ApplicationStarted", "Information", detail: new
         {
             version = typeof(App).Assembly.GetName().Version?.ToString(),
             os = Environment.OSVersion.VersionString,
@@ -104,7 +104,7 @@ public partial class App : Application
         NetworkChange.NetworkAddressChanged -= NetworkAddressChanged;
         FreeUsage.Current.Dispose();
         ServerSync.Current.Dispose();
-        SupportLog.Current.Write("ApplicationExited", "Information", metadata: new { code = e.ApplicationExitCode });
+        SupportLog.Current.Write("ApplicationExited", "Information", detail: new { code = e.ApplicationExitCode });
         base.OnExit(e);
     }
 }

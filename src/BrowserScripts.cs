@@ -38,4 +38,21 @@ public static class BrowserScripts
         // evaluates to it.
         return "(() => {\nconst melronex = {};\n" + string.Join("\n", files) + "\nreturn " + ReadText("Llm/Common/HistoryInsert.js") + ";\n})();";
     }
+
+    /// <summary>
+    /// The AI hand-off runs on the same chat input helpers as the history transfer. The whole script
+    /// evaluates to AiHandoff.js's function, which MainWindow.WriteJson calls with the request; the
+    /// parentheses keep the comments in front of it from ending the return.
+    /// </summary>
+    public static string AiHandoff
+    {
+        get
+        {
+            using var manifest = JsonDocument.Parse(ReadText("Llm/prompt-manifest.json"));
+            string[] files = manifest.RootElement.GetProperty("historyScripts").EnumerateArray()
+                .Select(item => ReadText("Llm/" + item.GetString()))
+                .ToArray();
+            return "(() => {\nconst melronex = {};\n" + string.Join("\n", files) + "\nreturn (\n" + ReadText("Llm/Common/AiHandoff.js") + "\n);\n})()";
+        }
+    }
 }

@@ -75,6 +75,23 @@ public sealed partial class InputGuard(WebView2 view)
     }
 
     /// <summary>
+    /// The guard script posts {type:'melronex-input-blocked', kind}; other messages, and text that
+    /// is not such an object, are left to the other handlers.
+    /// </summary>
+    private void OnWebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+    {
+        try
+        {
+            using var message = System.Text.Json.JsonDocument.Parse(e.WebMessageAsJson);
+            var root = message.RootElement;
+            if (root.ValueKind == System.Text.Json.JsonValueKind.Object && root.TryGetProperty("type", out var type) && type.ValueKind == System.Text.Json.JsonValueKind.String && type.GetString() == "melronex-input-blocked"
+                && root.TryGetProperty("kind", out var kind) && kind.ValueKind == System.Text.Json.JsonValueKind.String)
+                Blocked?.Invoke(kind.GetString()!);
+        }
+        catch (System.Text.Json.JsonException) { }
+    }
+
+    /// <summary>
     /// Registers itself for child frames, so nested frames are tracked too; destroyed frames are
     /// removed.
     /// </summary>

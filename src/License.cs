@@ -17,7 +17,9 @@ readonly HttpClient http;
 readonly CancellationTokenSource shutdown=new();
 readonly string startupId;
 DeviceIdentity device;LicenseSettings settings;SignedLicense envelope;long anchorTick;DateTimeOffset? anchorUtc;bool useBlocked;bool lastCloudAllowed;SiteSession siteSession;
-readonly InputPolicyStore inputPolicyStore=new();
+readonly InputPolicyStore inputPolicyStore=new(Protect.Read,Protect.Write);
+// Redirects are not followed, so a signed entitlement only comes from the configured server.
+LicenseRuntime(){http=new(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromSeconds(20)};startupId=Guid.NewGuid().ToString("N");}
 public bool Allowed{get;private set;}
 public bool DevelopmentMode{get;private set;}
 public bool IsSite=>ServiceProfiles.Selected?.Mode=="site";
@@ -110,6 +112,62 @@ if(!Uri.TryCreate(configured.ServerUrl,UriKind.Absolute,out var uri)||uri.Scheme
 // A malformed embedded key throws here at load time instead of at the first verification.
 using var check=ECDsa.Create();check.ImportFromPem(configured.ServerPublicKey);
 settings=configured with{ServerUrl=uri.AbsoluteUri.TrimEnd('/')+"/"};
+}
+public async Task RefreshAsync()
+{
+await serial.WaitAsync();
+try
+{
+// Without an embedded server key nothing can be verified: development mode keeps LoadSettings'
+// message and use stays refused.
+try{LoadSettings();}catch(IOException e){DevelopmentMode=true;Allowed=false;Message=e.Message;return;}
+device??=await Task.Run(DeviceIdentity.Load);
+if(IsSite&&siteSession==null&&File.Exists(SiteSessionFile))siteSession=JsonSerializer.Deserialize<SiteSession>(Protect.Read(SiteSessionFile));
+if(IsSite&&siteSession==null){Claims=null;envelope=null;useBlocked=true;Message="サイトにログインしてください。";Reassess();return;}
+var nonce=Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+SignedLicense signed;
+try
+{
+using var message=new HttpRequestMessage(HttpMethod.Post,ServerUrl+"hooks/browser/entitlement"){Content=LicensePolicy.RequestContent(new{Request=StartupRequest(nonce)})};
+message.Headers.Add("Hardware-UUID",device.HardwareUuid);
+message.Headers.Add("Windows-User-SID",device.WindowsUserSid);
+if(siteSession!=null)message.Headers.Authorization=new("Bearer",siteSession.Token);
+using var response=await http.SendAsync(message,shutdown.Token);
+if(IsSite&&response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden){RejectSiteSession();Message="サイトの認証が無効になりました。再ログインしてください。";Reassess();return;}
+response.EnsureSuccessStatusCode();
+signed=await response.Content.ReadFromJsonAsync<SignedLicense>(shutdown.Token)??throw new IOException("利用資格の応答が不正です。");
+}
+// Only an unreachable server falls back to the cache; an HTTP error status is a refusal.
+catch(Exception e)when(e is HttpRequestException{StatusCode:null} or TaskCanceledException)
+{
+var cached=File.Exists(CacheFile)?JsonSerializer.Deserialize<SignedLicense>(Protect.Read(CacheFile)):null;
+var claims=cached==null?null:Verify(cached);
+if(claims==null){Claims=null;envelope=null;useBlocked=true;Message="起動認証サーバーに接続できません。接続を確認して再試行してください。";Reassess();return;}
+// Without a time verified earlier in this run, the grace is measured against external time;
+// with no sources configured this throws and use is refused.
+if(anchorUtc==null){var now=await ExternalTime.ReadAsync(settings.TimeSources??[],shutdown.Token);anchorTick=Environment.TickCount64;anchorUtc=now;}
+envelope=cached;Claims=claims;useBlocked=false;RestoreInputPolicy();
+Message=$"サーバーに接続できないため、保存済みの利用資格を {claims.OfflineValidUntilUtc.ToLocalTime():yyyy/MM/dd HH:mm} まで使用します。";
+Reassess();return;
+}
+var verified=Verify(signed,nonce);
+anchorTick=Environment.TickCount64;anchorUtc=verified.ServerTimeUtc;
+envelope=signed;Claims=verified;useBlocked=false;
+Directory.CreateDirectory(DeviceIdentity.Folder);Protect.Write(CacheFile,JsonSerializer.SerializeToUtf8Bytes(signed));
+// A stored site session the server has just accepted also carries the conversation sync.
+if(IsSite&&!ServerSync.Current.IsAuthenticated)ServerSync.Current.UseSiteSession(ServerUrl,siteSession.UserId,siteSession.Token,siteSession.DisplayName);
+try{AcceptInputPolicy(signed);}catch(Exception e){SupportLog.Current.Write("InputPolicyRejected","Warning",null,null,null,e);}
+Message=verified.Allowed?"利用資格を確認しました。":"利用資格がありません（"+verified.Reason+"）。";
+Reassess();
+}
+catch(Exception e)
+{
+Claims=null;envelope=null;useBlocked=true;Allowed=false;
+Message=e is IOException or InvalidDataException?e.Message:"利用資格を確認できませんでした。接続を確認して再試行してください。";
+SupportLog.Current.Write("LicenseRefreshFailed","Warning",null,null,null,e);
+Reassess();
+}
+finally{serial.Release();}
 }
 LicenseClaims Verify(SignedLicense value,string nonce=null)
 {

@@ -94,11 +94,13 @@ public sealed class LoginForm : StackPanel
                 // The password is stored only when the box is checked; otherwise it is null.
                 LoginHistory.Save(new(selected, ServerSync.Current.Server, loginId, savePassword.IsChecked == true
                     ? secret : null));
-                SupportLog.Current.Write("LoginSucceeded", server: selected);
+                SupportLog.Current.Write("LoginSucceeded", detail: new { server = selected });
                 complete();
             }
             catch (Exception error)
-            { diagnostics.Fail(error); status.Text = "ログインできませんでした。接続先・ID・パスワードを確認してください。"; }
+            // IOException messages (licence, site or service refusals) are shown as they are, as
+            // the startup window does; any other failure shows the generic text.
+            { diagnostics.Fail(error); status.Text = error is IOException ? error.Message : "ログインできませんでした。接続先・ID・パスワードを確認してください。"; }
             finally { password.Clear(); IsEnabled = true; }
         };
 

@@ -94,7 +94,7 @@ public partial class MainWindow
             // is then discarded rather than saved against the wrong thread.
             if (closed || !ReferenceEquals(view, Web) || source != core.Source)
             {
-                SupportLog.Current.Write("ThreadMarkdownCancelled", "Warning", windowId, data: new
+                SupportLog.Current.Write("ThreadMarkdownCancelled", "Warning", windowId, detail: new
                 {
                     closed,
                     viewChanged = !ReferenceEquals(view, Web),
@@ -116,7 +116,7 @@ public partial class MainWindow
             var value = document.RootElement.GetProperty("result").GetProperty("value");
             var result = JsonSerializer.Deserialize<ThreadExportResult>(value, CaptureJson)
                 ?? throw new InvalidOperationException();
-            SupportLog.Current.Write("ThreadMarkdownScan", result.RangeComplete ? "Information" : "Warning", data: new
+            SupportLog.Current.Write("ThreadMarkdownScan", result.RangeComplete ? "Information" : "Warning", detail: new
             {
                 provider = provider.Slug,
                 complete = result.RangeComplete,
@@ -176,7 +176,7 @@ public partial class MainWindow
                 result.Attachments ?? Array.Empty<ThreadAttachment>(),
                 GeneratedFileCache.Current));
             var failedImages = images.Count(i => i.Error);
-            SupportLog.Current.Write("ThreadMarkdownImages", failedImages > 0 ? "Warning" : "Information", data: new
+            SupportLog.Current.Write("ThreadMarkdownImages", failedImages > 0 ? "Warning" : "Information", detail: new
             {
                 total = images.Length,
                 saved = images.Length - failedImages,
@@ -187,7 +187,7 @@ public partial class MainWindow
             var failedAttachments = result.Attachments?.Count(f => f.Error is not null || f.Key is null) ?? 0;
             if (result.Attachments is { Length: > 0 } saved)
             {
-                SupportLog.Current.Write("ThreadAttachmentsSaved", failedAttachments > 0 ? "Warning" : "Information", data: new
+                SupportLog.Current.Write("ThreadAttachmentsSaved", failedAttachments > 0 ? "Warning" : "Information", detail: new
                 {
                     total = saved.Length,
                     saved = saved.Length - failedAttachments,
@@ -200,7 +200,7 @@ public partial class MainWindow
         }
         catch (Exception error)
         {
-            SupportLog.Current.Write("ThreadMarkdownExportFailed", "Error", error: error);
+            SupportLog.Current.Write("ThreadMarkdownExportFailed", "Error", exception: error);
             if (!closed)
             {
                 ShowMarkdownExportProblem("スレッドを出力できませんでした。会話の読み込み状態と保存先を確認してください。");
@@ -277,7 +277,7 @@ public partial class MainWindow
                 if (!museStorageStates.TryGetValue(core, out var lastState) || lastState != storageState)
                 {
                     museStorageStates[core] = storageState;
-                    SupportLog.Current.Write("MuseStorageState", "Information", windowId, data: new
+                    SupportLog.Current.Write("MuseStorageState", "Information", windowId, detail: new
                     {
                         sync.IsAuthenticated,
                         CanUseCloud = sync.CanUseCloud(),
@@ -288,7 +288,7 @@ public partial class MainWindow
                 var saved = (snapshot.Messages.Count(m => m.Role == "user"), snapshot.Messages.Count(m => m.Role == "assistant"));
                 if (!museSavedCounts.TryGetValue(core, out var previous) || previous != saved)
                 {
-                    SupportLog.Current.Write("MuseCaptureSaved", "Information", windowId, data: new { user = saved.Item1, assistant = saved.Item2 });
+                    SupportLog.Current.Write("MuseCaptureSaved", "Information", windowId, detail: new { user = saved.Item1, assistant = saved.Item2 });
                 }
                 museSavedCounts[core] = saved;
                 // Media is collected only for the displayed view and only once an assistant
@@ -335,7 +335,7 @@ public partial class MainWindow
                             MuseHistory.SaveMedia(
                                 snapshot with { Messages = assigned },
                                 images, media.Attachments ?? Array.Empty<ThreadAttachment>(), GeneratedFileCache.Current);
-                            SupportLog.Current.Write("MuseMediaSaved", data: new
+                            SupportLog.Current.Write("MuseMediaSaved", detail: new
                             {
                                 generations = assigned.Length,
                                 images = images.Length,
@@ -348,7 +348,7 @@ public partial class MainWindow
             }
             catch (Exception error)
             {
-                SupportLog.Current.Write("MuseCaptureFailed", "Warning", error: error);
+                SupportLog.Current.Write("MuseCaptureFailed", "Warning", exception: error);
             }
         }
         // Flushes once after all views rather than per view. The call is not awaited.
@@ -389,12 +389,12 @@ public partial class MainWindow
             // Messages longer than 100_000 characters are left out of the view.
             foreach (var message in records.Where(r => r.Url == selected && r.Text.Length <= 100_000))
             {
-                messages.Children.Add(new TextBlock { Text = $"[{message.Kind}] {message.CapturedAt}", FontWeight = FontWeights.Bold });
-                if (!string.IsNullOrWhiteSpace(message.Markdown))
+                messages.Children.Add(new TextBlock { Text = $"[{message.Role}] {message.UpdatedAt}", FontWeight = FontWeights.Bold });
+                if (!string.IsNullOrWhiteSpace(message.ResponseMarkdown))
                 {
-                    var label = message.Kind == "user" ? "質問" : "回答";
+                    var label = message.Role == "user" ? "質問" : "回答";
                     messages.Children.Add(new TextBlock { Text = $"{label}（Markdown）", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 6, 0, 0) });
-                    var rendered = MarkdownRenderer.Render(message.Markdown);
+                    var rendered = MarkdownRenderer.Render(message.ResponseMarkdown);
                     rendered.Margin = new Thickness(12, 3, 0, 0);
                     messages.Children.Add(rendered);
                 }
@@ -551,7 +551,7 @@ public partial class MainWindow
             ? expectedLengthCount : -1;
         int DiagnosticMetric(string key) => message.TryGetProperty(key, out var metric)
             && metric.TryGetInt32(out var value) ? value : -1;
-        SupportLog.Current.Write("PromptTestFailed", "Warning", windowId, data: new
+        SupportLog.Current.Write("PromptTestFailed", "Warning", windowId, detail: new
         {
             reason = detail,
             editorCount,

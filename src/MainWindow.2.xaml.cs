@@ -37,15 +37,13 @@ public partial class MainWindow
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Melronex", "Browser", "WebView2"),
             null));
 
-    internal static string StringProperty(JsonElement e, string key)
+    internal static string Text(JsonElement e, string key)
     {
         // A missing property, JSON null or a non-string value all yield an empty string, never
         // null.
         if (!e.TryGetProperty(key, out var value) || value.ValueKind != JsonValueKind.String) { return ""; }
         return value.GetString()!;
     }
-
-    private sealed partial record DomImageSnapshot(string Error, CapturedTurn[] Turns, ThreadMarkdownImage[] Images, bool Busy, ThreadAttachment[] Attachments);
 
     /// <summary>
     /// The deferral holds the new-window request open across the awaits, so the popup's
@@ -73,7 +71,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            SupportLog.Current.Write("PopupFailed", "Error", windowId, ex: ex);
+            SupportLog.Current.Write("PopupFailed", "Error", windowId, exception: ex);
             // Closing the popup on failure avoids leaving an empty window.
             popup?.Close();
             ShowNotice("新しい画面を開けませんでした: " + ex.Message);
@@ -139,7 +137,7 @@ public partial class MainWindow
             try { core.Navigate(requestedAddress); }
             catch (Exception ex)
             {
-                SupportLog.Current.Write("NavigationFailed", "Error", windowId, ex: ex);
+                SupportLog.Current.Write("NavigationFailed", "Error", windowId, exception: ex);
                 ShowNotice("移動できませんでした: " + ex.Message);
             }
         }
@@ -293,12 +291,12 @@ public partial class MainWindow
             SupportLog.Current.Write("OpenedInEdge", "Information", windowId, uri.AbsoluteUri);
             StatusText.Text = "Edgeで開きました。Edgeのログイン状態はこのアプリとは別です。";
         }
-        catch (Exception ex) { SupportLog.Current.Write("OpenEdgeFailed", "Error", windowId, ex: ex); ShowNotice("Edgeを起動できませんでした: " + ex.Message); }
+        catch (Exception ex) { SupportLog.Current.Write("OpenEdgeFailed", "Error", windowId, exception: ex); ShowNotice("Edgeを起動できませんでした: " + ex.Message); }
     }
 
     private void ShowInitializationError(Exception ex)
     {
-        SupportLog.Current.Write("BrowserInitializationFailed", "Error", windowId, ex: ex);
+        SupportLog.Current.Write("BrowserInitializationFailed", "Error", windowId, exception: ex);
         // The failure is always logged, but the UI is left alone once the window is closed.
         if (closed) { return; }
         StatusText.Text = "ブラウザを起動できませんでした";

@@ -8,11 +8,11 @@ namespace Melronex.Browser;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class fp
+    private sealed partial class NetworkCapture
     {
         internal void Log(string name, string id, object? detail = null, string level = "Information", Exception? exception = null)
             => SupportLog.Current.Write(name, level,
-                auy.windowId, null, new { id, providerUrl = SupportLog.SafeUrl(core.Source), detail }, exception);
+                window.windowId, null, new { id, providerUrl = SupportLog.SafeUrl(core.Source), detail }, exception);
 
         internal void LogEndpoint(string id, string raw, string method, string transport, string reason)
         {
@@ -32,7 +32,7 @@ public partial class MainWindow : Window
                     Log("AudioConversationExcluded", id,
                         new { provider, endpoint, route = audio, action = reason, networkTransport = true,
                             routeSource = "dom", domObserved = false, limitation = "route-observed; not-proof-of-audio-turn-or-transcript-completeness" });
-                    auy.NetworkCaptureStatus.Text = "？？？ChatGPT????ｉ?????Γ?????????????????????????音声記録を取得";
+                    window.NetworkCaptureStatus.Text = "？？？ChatGPT????ｉ?????Γ?????????????????????????音声記録を取得";
                 }
             }
             // The dedup set is cleared at 200 entries, which bounds memory and lets routes be
@@ -42,7 +42,7 @@ public partial class MainWindow : Window
                 Log("NetworkRouteDecision", id, new { provider, endpoint, method, transport, reason });
         }
 
-        internal void OnDiagnosticTimerTick(object? sender, EventArgs e)
+        internal void OnDiagnosticTick(object? sender, EventArgs e)
         {
             // Each request id is warned about at most once, after it has been pending for 60
             // seconds.
@@ -74,7 +74,14 @@ public partial class MainWindow : Window
 
         internal void OnSourceChanged(object? sender, CoreWebView2SourceChangedEventArgs e)
         {
-            auy.NetworkCaptureStatus.Text = "通信履歴：待機中（新たな保存・更新があれば表示します）。";
+            window.NetworkCaptureStatus.Text = "通信履歴：待機中（新たな保存・更新があれば表示します）。";
+        }
+
+        internal void OnPermissionRequested(object? sender, CoreWebView2PermissionRequestedEventArgs e)
+        {
+            // Only noted beside the network routes (a microphone request precedes audio that is left
+            // out); the state is left untouched because InputGuard decides it.
+            Log("NetworkPermissionRequested", "", new { kind = e.PermissionKind.ToString(), e.IsUserInitiated });
         }
 
         internal void Save(NetworkConversation record)
@@ -111,7 +118,7 @@ public partial class MainWindow : Window
             });
             // The incomplete suffix is left out for Waiting and AlreadySaved. The ID suffix
             // appears whenever either id is blank.
-            auy.NetworkCaptureStatus.Text = "通信履歴（" + record.Provider + "）：" + result switch
+            window.NetworkCaptureStatus.Text = "通信履歴（" + record.Provider + "）：" + result switch
             {
                 NetworkSaveResult.New => "新規保存しました。",
                 NetworkSaveResult.Updated => "既存の履歴を更新しました。",
@@ -121,7 +128,7 @@ public partial class MainWindow : Window
               + (result != NetworkSaveResult.Waiting && (string.IsNullOrWhiteSpace(record.ConversationId) || string.IsNullOrWhiteSpace(record.MessageId)) ? " ID未取得のため通信間の重複照合はできません。" : "");
         }
 
-        internal void Receive(string name, Action<JsonElement> action) =>
+        internal void Subscribe(string name, Action<JsonElement> action) =>
             core.GetDevToolsProtocolEventReceiver("Network." + name).DevToolsProtocolEventReceived += (_, e) =>
             {
                 // A failing event is logged by exception type only, and later events keep being
@@ -216,7 +223,7 @@ public partial class MainWindow : Window
             }
         }
 
-        internal void RecordStreamStart(JsonElement e)
+        internal void OnResponseReceived(JsonElement e)
         {
             // ResponseReceived arrives before its data frames. Starting the CDP stream in that callback
             // avoids a race where the first SSE frame arrives before the stream has been subscribed.
@@ -235,7 +242,7 @@ public partial class MainWindow : Window
             streamStarts[id] = ReadStreamPrefixAsync(id);
         }
 
-        internal void AppendStream(JsonElement e)
+        internal void OnDataReceived(JsonElement e)
         {
             if (!streamTails.TryGetValue(Text(e, "requestId"), out var tail)) return;
             var data = Text(e, "data");
@@ -262,7 +269,7 @@ public partial class MainWindow : Window
             using (tail) return Encoding.UTF8.GetString([.. initial, .. tail.ToArray()]);
         }
 
-        internal async void ReceiveResponse(object? _, CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
+        internal async void OnLoadingFinished(object? _, CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
         {
             NetworkConversation? record = null;
             try
@@ -285,7 +292,7 @@ public partial class MainWindow : Window
                     : JsonSerializer.Serialize(new { body = streamedBody, base64Encoded = false });
                 using var result = JsonDocument.Parse(response);
                 var body = Text(result.RootElement, "body");
-                // 16,777,216 bytes is 16 MiB, the same cap as AppendStream. It is checked on the
+                // 16,777,216 bytes is 16 MiB, the same cap as OnDataReceived. It is checked on the
                 // body as returned, before any base64 decoding.
                 if (body.Length > 16_777_216) throw new InvalidOperationException("ResponseTooLarge");
                 if (result.RootElement.TryGetProperty("base64Encoded", out var encoded) && encoded.GetBoolean())
@@ -320,7 +327,7 @@ public partial class MainWindow : Window
                     record.Finish(false);
                     try { Save(record); } catch { }
                 }
-                SupportLog.Current.Write("NetworkCaptureFailed", "Warning", auy.windowId, null, new
+                SupportLog.Current.Write("NetworkCaptureFailed", "Warning", window.windowId, null, new
                 {
                     callback = "response",
                     record?.Id,
@@ -330,7 +337,7 @@ public partial class MainWindow : Window
             }
         }
 
-        internal async void ReceiveLoadingFailed(object? _, CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
+        internal async void OnLoadingFailed(object? _, CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
         {
             try
             {
@@ -363,7 +370,7 @@ public partial class MainWindow : Window
             if (NetworkConversation.ProviderFor(raw) == "copilot") sockets[Text(e, "requestId")] = new Uri(raw).GetLeftPart(UriPartial.Path);
         }
 
-        internal void OnWebSocketFrameReceived(JsonElement e)
+        internal void OnWebSocketFrameSent(JsonElement e)
         {
             var id = Text(e, "requestId");
             if (!sockets.TryGetValue(id, out var endpoint)) return;
@@ -378,7 +385,7 @@ public partial class MainWindow : Window
             }
         }
 
-        internal void OnWebSocketFrameSent(JsonElement e)
+        internal void OnWebSocketFrameReceived(JsonElement e)
         {
             var id = Text(e, "requestId"); if (!sockets.ContainsKey(id) || !pending.TryGetValue(id, out var record)) return; var payload = Text(e.GetProperty("response"), "payloadData");
             // An oversized payload is dropped without logging.

@@ -71,7 +71,7 @@ public partial class MainWindow
         capture.Log("NetworkCaptureEnabled", "", new { Version = "v2" }, "Information", null);
     }
 
-    private async Task CaptureConversationAsync(bool captureImages)
+    private async Task ReadConversationAsync(bool captureImages = true)
     {
         if (MuseHistory.IsMuse(Web.CoreWebView2?.Source))
         {

@@ -24,7 +24,7 @@ public partial class MainWindow
             if (closed) return;
             var dialog = new Window { Owner = this, Tag = "MelronexPaidFeature", Title = "質問履歴 — 取得日時の古い順", Width = 800, Height = 600, WindowStartupLocation = WindowStartupLocation.CenterOwner };
             var root = new DockPanel { Margin = new Thickness(12) };
-            var prompt = new TextBlock { Text = $"選択して「入力欄へ転記」を押してください。自動送信はしません。読み込み失敗: {load.Failures}件", TextWrapping = TextWrapping.Wrap };
+            var prompt = new TextBlock { Text = $"選択して「入力欄へ転記」を押してください。自動送信はしません。読み込み失敗: {load.Broken}件", TextWrapping = TextWrapping.Wrap };
             DockPanel.SetDock(prompt, Dock.Top); root.Children.Add(prompt);
             var filters = new StackPanel { Margin = new Thickness(0, 8, 0, 8) };
             var filterRow = new WrapPanel { };
@@ -66,10 +66,10 @@ public partial class MainWindow
                 foreach (var entry in entries)
                 {
                     var providerMatch = selectedProvider is null || entry.record.Provider == selectedProvider;
-                    var afterStart = !from.SelectedDate.HasValue || entry.record.LatestSourceChangedAt >= from.SelectedDate.Value.Date;
+                    var afterStart = !from.SelectedDate.HasValue || entry.record.UpdatedAt >= from.SelectedDate.Value.Date;
                     // The end date is inclusive: picking day D keeps records up to, but not
                     // including, midnight at the start of D+1.
-                    var beforeEnd = !to.SelectedDate.HasValue || entry.record.LatestSourceChangedAt < to.SelectedDate.Value.Date.AddDays(1);
+                    var beforeEnd = !to.SelectedDate.HasValue || entry.record.UpdatedAt < to.SelectedDate.Value.Date.AddDays(1);
                     // NFKC plus invariant lowercasing lets full-width "ＧＰＴ" typed in the box match
                     // "gpt" in a prompt.
                     var term = keyword.Text.Normalize(System.Text.NormalizationForm.FormKC).ToLower(CultureInfo.InvariantCulture);
@@ -77,7 +77,7 @@ public partial class MainWindow
                     var keywordMatch = term.Length == 0 || prompt.Contains(term, StringComparison.Ordinal);
                     if (!providerMatch || !afterStart || !beforeEnd || !keywordMatch) continue;
                     // The label shows at most the first 42 characters of the prompt.
-                    var item = new ListBoxItem { Tag = entry.record.SchemaVersion == 2 ? entry.record.RecordId : entry.record.SourceUrl, Content = $"[{(entry.record.SchemaVersion == 2 ? entry.record.LatestSourceChangedAt : entry.record.CapturedAt):yyyy-MM-dd HH:mm}] {entry.record.Provider} {entry.record.Prompt[..Math.Min(42, entry.record.Prompt.Length)]}" };
+                    var item = new ListBoxItem { Tag = entry.record.Id, Content = $"[{entry.record.UpdatedAt:yyyy-MM-dd HH:mm}] {entry.record.Provider} {entry.record.Prompt[..Math.Min(42, entry.record.Prompt.Length)]}" };
                     // Records with the same key are all reselected, which leaves more than one
                     // item selected and keeps the transfer button disabled.
                     if (Equals(item.Tag, selected)) item.IsSelected = true;
@@ -95,7 +95,7 @@ public partial class MainWindow
             Refresh();
             // First throws if no entry has the selected item's key; with duplicate keys the
             // preview shows the first matching entry.
-            list.SelectionChanged += (_, _) => { transfer.IsEnabled = list.SelectedItems.Count == 1; preview.Text = list.SelectedItems.Count == 1 ? entries.First(entry => Equals(entry.record.SchemaVersion == 2 ? entry.record.RecordId : entry.record.SourceUrl, ((ListBoxItem)list.SelectedItems[0]).Tag)).transfer : string.Empty; };
+            list.SelectionChanged += (_, _) => { transfer.IsEnabled = list.SelectedItems.Count == 1; preview.Text = list.SelectedItems.Count == 1 ? entries.First(entry => Equals(entry.record.Id, ((ListBoxItem)list.SelectedItems[0]).Tag)).transfer : string.Empty; };
             transfer.Click += (_, _) => dialog.DialogResult = true;
             root.Children.Add(list);
             dialog.Content = root;
@@ -105,7 +105,10 @@ public partial class MainWindow
             if (!RequirePaid("質問履歴から入力")) return;
             var currentSource = core.Source;
             if (CaptureProvider.ForUrl(currentSource) is null) { ShowNotice("対応するLLMの会話ページを開いてください。"); return; }
-            using var inspection = await ExecuteFormCommandAsync(new { action = "inspect" });
+            // The input receives the question the preview showed, not the item's key.
+            var text = entries.First(entry => Equals(entry.record.Id, selected.Tag)).transfer;
+            var form = new HistoryInsertRequest { core = core };
+            using var inspection = await form.Run(new { action = "inspect" });
             // Each await can outlast a navigation or a recreated WebView2, so after it the code
             // returns silently unless the window is open and the same core is still on the page
             // the transfer started from.
@@ -116,7 +119,7 @@ public partial class MainWindow
             // untouched.
             if (existing.Length > 0 && MessageBox.Show(this, "入力欄に文章があります。選択した履歴で置き換えますか？", "履歴の転記", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             if (closed || !ReferenceEquals(core, Web.CoreWebView2) || core.Source != currentSource) return;
-            using var result = await ExecuteFormCommandAsync(new { action = "write", expected = existing, text = (string)selected.Tag });
+            using var result = await form.Run(new { action = "write", expected = existing, text });
             if (closed) return;
             if (result.RootElement.TryGetProperty("error", out error)) { ShowNotice(error.GetString()); return; }
             // The page gets 150 ms after the write before the text is verified.
@@ -124,7 +127,7 @@ public partial class MainWindow
             // The same window, core and page check runs again after the delay, so verify never
             // runs against another page.
             if (closed || !ReferenceEquals(core, Web.CoreWebView2) || core.Source != currentSource) return;
-            using var verification = await ExecuteFormCommandAsync(new { action = "verify", text = (string)selected.Tag });
+            using var verification = await form.Run(new { action = "verify", text });
             if (closed || !ReferenceEquals(core, Web.CoreWebView2) || core.Source != currentSource) return;
             if (verification.RootElement.TryGetProperty("error", out error)) { ShowNotice(error.GetString()); return; }
             NoticePanel.Visibility = Visibility.Collapsed;

@@ -23,7 +23,7 @@ public partial class MainWindow
     /// This is deserialized from the page script's result. A non-null Error makes
     /// TakeDomImagesAsync throw.
     /// </summary>
-    private sealed record DomImageSnapshot(CapturedTurn[] Turns,ThreadMarkdownImage[] Images,ThreadAttachment[] Attachments,bool Busy,string? Error);
+    private sealed partial record DomImageSnapshot(CapturedTurn[] Turns,ThreadMarkdownImage[] Images,ThreadAttachment[] Attachments,bool Busy,string? Error);
 
     private async void CaptureTick(object? sender,EventArgs e)
     {
@@ -79,7 +79,7 @@ public partial class MainWindow
         reviewing=true;
         try
         {
-            await ReadConversationAsync(capture:false);if(closed||displayedKeys.Length==0)return;
+            await ReadConversationAsync(captureImages:false);if(closed||displayedKeys.Length==0)return;
             var core=Web.CoreWebView2;string source=core.Source;var provider=CaptureProvider.ForUrl(source);
             ShowNotice("DOMから会話と図・画像を取得しています。");
             var snapshot=await TakeDomImagesAsync(core,provider);
@@ -283,7 +283,7 @@ public partial class MainWindow
             var url=new TextBox{Text=current?Web.Source.ToString():"https://",Width=320};
             var memo=new TextBox{AcceptsReturn=true,Height=90,TextWrapping=TextWrapping.Wrap,Width=320};
             var folder=new ComboBox{Width=320,IsEditable=true,Text="未分類" };
-            folder.ItemsSource=favoriteManager.Load().Select(f=>f.Name).ToArray();BrowserFavorites.AddBuiltIns(folder);
+            folder.ItemsSource=rows.Select(f=>f.Folder).ToArray();BrowserFavorites.AddBuiltIns(folder);
             var host=new StackPanel{Margin=new Thickness(12)};
             host.Children.Add(new TextBlock{Text="名称"});host.Children.Add(name);
             host.Children.Add(new TextBlock{Text="URL",Margin=new Thickness(0,8,0,0)});host.Children.Add(url);
@@ -393,6 +393,17 @@ public partial class MainWindow
             selected.Bbs?BrowserFavoriteExternal.BbsDetail(selected):selected.Name+"\n"+selected.Url+"\n"+selected.Note+"\n"+(selected.IsBuiltIn?"組み込み保護、":"")+"フォルダ"+(string.IsNullOrEmpty(selected.Folder)?"未分類":selected.Folder):"";
         // Refresh fills the list before the modal dialog opens.
         list.MouseDoubleClick+=(_,_)=>Open();Refresh();dialog.Content=panel;dialog.ShowDialog();
+    }
+
+    /// <summary>
+    /// Hands the saved favorites to the current page as a web message after an import, the same
+    /// channel BrowserFileCapture answers on.
+    /// </summary>
+    private Task InjectFavoritesAsync()
+    {
+        var favorites=BrowserFavorites.Load().Select(f=>new{f.Name,f.Url,f.Folder});
+        Web.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new{type="melronex-favorites",favorites}));
+        return Task.CompletedTask;
     }
 
     private void SplitHistoryClick(object sender,RoutedEventArgs e)

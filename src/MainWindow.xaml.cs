@@ -293,11 +293,11 @@ public partial class MainWindow
     /// Per-view state is keyed by CoreWebView2 because one window can host several views (see
     /// llmViews).
     /// </summary>
-    private readonly Dictionary<string, (string Signature, long Requested)> imageAttempts = [];
+    private readonly Dictionary<string, (string Fingerprint, long Tick)> imageAttempts = [];
     private readonly Dictionary<CoreWebView2, InputGuard> inputGuards = [];
     private readonly SemaphoreSlim inputPolicyGate = new(1, 1);
     private readonly Dictionary<CoreWebView2, (int Messages, int Files)> museSavedCounts = [];
-    private readonly Dictionary<CoreWebView2, (string Signature, long Requested)> museMediaAttempts = [];
+    private readonly Dictionary<CoreWebView2, (string Key, long Started)> museMediaAttempts = [];
     private readonly Dictionary<CoreWebView2, string> museStorageStates = [];
     private readonly Dictionary<(CoreWebView2 Core, string Conversation), ConversationRecord> submissionRecords = [];
     private readonly Dictionary<CoreWebView2, string> promptModeScripts = [];
@@ -312,6 +312,17 @@ public partial class MainWindow
     /// from several windows can be told apart.
     /// </summary>
     private readonly string windowId = Guid.NewGuid().ToString("N");
+    // The first view's address; BrowserFavorites.Defaults lists the same page.
+    private const string GeminiUrl = "https://gemini.google.com/app";
+    // Every handler runs on the UI thread, so plain fields are enough for these guards.
+    private bool closed, loading, capturePolling, reviewing, threadExporting, retryRequested, retryDomImages, switchingLlm, upgrading;
+    // Set by the opener of a pop-up, whose page the opener supplies.
+    private bool suppliedByOpener;
+    private System.Threading.Tasks.Task? initialization;
+    private long lastInputPolicyNotice, lastCopilotDiagnostic;
+    private bool inputPolicyNoticeDismissed;
+    private string? lastCaptureDiagnostic, lastCopilotSavedSummary;
+    private List<ConversationRecord>? savedChatGptRecords;
 
     public MainWindow()
     {
@@ -427,7 +438,10 @@ public partial class MainWindow
         await ApplyInputProtectionAsync(view, new Uri(initialUrl).GetLeftPart(System.UriPartial.Authority));
         await UpdateInputProtectionAsync();
         await InstallPromptTestAsync(core);
+        // The page side of the prompt protocol answers through this view's own core.
+        core.WebMessageReceived += (_, args) => OnWebMessageReceived(core, args);
         await InstallNetworkCaptureAsync(core);
+        await EnableNetworkCaptureAsync(core);
         UpdateSyncStatus();
         core.NavigationStarting += delegate(object? sender, CoreWebView2NavigationStartingEventArgs args)
         {
@@ -504,5 +518,16 @@ public partial class MainWindow
         if (!fromOpener) core.Navigate(initialUrl);
         // Started without awaiting so initialization finishes immediately.
         OfferBrowserUpdateAsync();
+    }
+
+    /// <summary>
+    /// Async void because initialization starts it without awaiting. CheckAsync turns every failure
+    /// into null, so no update and a failed check both show nothing.
+    /// </summary>
+    private async void OfferBrowserUpdateAsync()
+    {
+        string? latest = await BrowserUpdate.CheckAsync();
+        if (latest != null && !closed)
+            ShowNotice($"新しいバージョン {latest} を公開しています。次のページから更新してください: {BrowserUpdate.Page}");
     }
 }

@@ -30,7 +30,7 @@ public static class ServerLoginDialog
                 else await LicenseRuntime.Current.LoginGeneralAsync(id, password);
                 await LicenseRuntime.Current.RefreshAsync();
                 // Turns a refresh that leaves no session into the form's failure path.
-                if (!ServerSync.Current.IsAuthenticated) throw new IOException();
+                if (!ServerSync.Current.IsAuthenticated) throw new IOException(LicenseRuntime.Current.Message);
                 StartupMemory.Remember(); return true;
             },
             () => dialog.DialogResult = true));

@@ -54,7 +54,7 @@ public sealed class StartupWindow : Window
             // A failed session restore is logged and ignored. The check below then sends the user
             // to the login form.
             if (LicenseRuntime.Current.Allowed) try { if (await StartupMemory.RestoreGeneralAsync()) await LicenseRuntime.Current.RefreshAsync(); }
-                catch (Exception exception) { SupportLog.Current.Write("PaidSessionRestoreUnavailable", "Warning", error: exception); }
+                catch (Exception exception) { SupportLog.Current.Write("PaidSessionRestoreUnavailable", "Warning", exception: exception); }
             // The "general" choice maps to the "www" login form.
             if (!LicenseRuntime.Current.Allowed || !ServerSync.Current.IsAuthenticated) { Site(previous == "general" ? "www" : previous); return; }
             Finish();
@@ -82,7 +82,7 @@ public sealed class StartupWindow : Window
         LicenseRuntime.Current.SelectEdition(paid: false);
         // If the input policy cannot be restored, the failure is logged and free use continues.
         try { await LicenseRuntime.Current.RestoreInputPolicyAsync(); }
-        catch (Exception exception) { SupportLog.Current.Write("FreeInputPolicyCleanupUnavailable", "Warning", error: exception); }
+        catch (Exception exception) { SupportLog.Current.Write("FreeInputPolicyCleanupUnavailable", "Warning", exception: exception); }
         Finish();
     }
     private void Heading(string text) => panel.Children.Add(new TextBlock { Text = text, FontSize = 20, Margin = new Thickness(0,0,0,16), TextWrapping = TextWrapping.Wrap });
@@ -133,9 +133,9 @@ public sealed class StartupWindow : Window
             if (LicenseRuntime.Current.IsSite) await LicenseRuntime.Current.LoginSiteAsync(id, password);
             else await LicenseRuntime.Current.LoginGeneralAsync(id, password);
             await LicenseRuntime.Current.RefreshAsync();
-            // A denied or unsynchronised result is raised as IOException, so Run shows its message
-            // and the login form stays open.
-            if (!LicenseRuntime.Current.Allowed || !ServerSync.Current.IsAuthenticated) throw new IOException();
+            // A denied or unsynchronised result is raised as IOException with the licence message,
+            // which the login form shows while it stays open.
+            if (!LicenseRuntime.Current.Allowed || !ServerSync.Current.IsAuthenticated) throw new IOException(LicenseRuntime.Current.Message);
             return true;
         }, Finish));
         AddLoginNavigation();
