@@ -23,6 +23,7 @@ function domMarkdown(root, key, plain) {
     const files = !plain && window.__melronexExportAttachment && domWanted(window.__melronexAttachmentTurnKeys, key);
     const block = text => text.trim() ? '\n\n' + text.trim() + '\n\n' : '';
     const inner = (node, pre) => [...node.childNodes].map(child => walk(child, pre)).join('');
+    const keeps = el => /^pre|break-spaces/.test(el.ownerDocument.defaultView.getComputedStyle(el).whiteSpace);
     const wrap = (mark, text) => plain || !text.trim() ? text : mark + text.trim() + mark;
     function walk(node, pre) {
         if (node.nodeType === 3) return pre ? node.data : node.data.replace(/\s+/g, ' ');
@@ -37,6 +38,10 @@ function domMarkdown(root, key, plain) {
             return block(plain ? name : '[ファイル: ' + name + ']');
         }
         if (domHidden(node)) return '';
+        // Typed questions keep their line breaks through CSS (pre-wrap), not through markup.
+        pre = pre || keeps(node);
+        // Gemini shows each line of a question as its own .query-text-line paragraph.
+        if (node.matches('.query-text-line')) return inner(node, pre).replace(/\n$/, '') + '\n';
         if (node.matches('.katex')) {
             const tex = node.querySelector('annotation[encoding="application/x-tex"]')?.textContent;
             if (tex) return node.closest('.katex-display') ? block('$$' + tex + '$$') : '$' + tex + '$';
@@ -100,7 +105,7 @@ function domMarkdown(root, key, plain) {
         }
         return domBlocks.has(tag) ? block(inner(node, pre)) : inner(node, pre);
     }
-    return inner(root).replace(/[ \t]+\n/g, '\n').replace(/\n{3,}/g, '\n\n').trim();
+    return inner(root, keeps(root)).replace(/[ \t]+\n/g, '\n').replace(/\n{3,}/g, '\n\n').trim();
 }
 const domText = el => el ? domMarkdown(el, null, true) : '';
 

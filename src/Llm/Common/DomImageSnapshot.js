@@ -14,5 +14,11 @@ async (capture, keys) => {
         return { turns, images, attachments, busy: !!snapshot.busy, error: null };
     } catch (error) {
         return { turns: [], images: [], attachments: [], busy: false, error: 'DOMから図・画像を取得できませんでした。（' + error.name + '）' };
+    } finally {
+        // The host clears these only when the run fails; a finished run clears them here, so the
+        // next ordinary capture writes pictures as plain Markdown again.
+        window.__melronexExportGeometry = false;
+        for (const name of ['__melronexImageTurnKeys', '__melronexExportImage', '__melronexExportSvgSource', '__melronexThreadImages',
+            '__melronexExportAttachment', '__melronexThreadAttachments', '__melronexFileNonce', '__melronexAttachmentTurnKeys']) delete window[name];
     }
 }

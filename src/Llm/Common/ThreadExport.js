@@ -11,12 +11,14 @@ async capture => {
     window.__melronexExportGeometry = true;
     window.__melronexImageTurnKeys = true;
     window.__melronexAttachmentTurnKeys = true;
-    // The conversation's scrolling element: the largest scrollable area, which leaves out the
-    // narrower history sidebar. Gemini in Workspace may keep it in a same-origin frame.
+    // The conversation's scrolling element: the largest scrollable area across the middle of the
+    // view, which leaves out the history sidebar. Gemini in Workspace may keep it in a same-origin
+    // frame.
     const docs = [document, ...[...document.querySelectorAll('iframe')].map(frame => { try { return frame.contentDocument; } catch { return null; } }).filter(Boolean)];
+    const across = el => { const rect = el.getBoundingClientRect(), middle = el.ownerDocument.defaultView.innerWidth / 2; return rect.left <= middle && rect.right >= middle; };
     const scroller = docs.flatMap(doc => [doc.scrollingElement, ...doc.querySelectorAll('*')])
         .filter(el => el && el.scrollHeight > el.clientHeight + 20
-            && (el === el.ownerDocument.scrollingElement || /auto|scroll/.test(el.ownerDocument.defaultView.getComputedStyle(el).overflowY)))
+            && (el === el.ownerDocument.scrollingElement || /auto|scroll/.test(el.ownerDocument.defaultView.getComputedStyle(el).overflowY)) && across(el))
         .sort((a, b) => b.clientWidth * b.clientHeight - a.clientWidth * a.clientHeight)[0] || null;
     let snapshot = capture();
     if (snapshot.error) return result(snapshot.error, [], false, snapshot.error, null);

@@ -8,7 +8,8 @@
     const editorOf = doc => doc.querySelector('rich-textarea [contenteditable="true"], .ql-editor[contenteditable="true"]');
     const doc = docs.find(d => d.querySelector('user-query')) || docs.find(editorOf);
     const workspace = location.hostname !== 'gemini.google.com';
-    if (!doc) return domError(workspace ? 'Geminiのパネルを開いてください。' : 'Geminiの会話画面を認識できません。', { frames: docs.length });
+    // In Workspace a closed Gemini panel only means there is nothing to record yet.
+    if (!doc) return workspace ? domSnapshot([], false, false, { frames: docs.length }, null) : domError('Geminiの会話画面を認識できません。', { frames: docs.length });
     const containers = [...doc.querySelectorAll('.conversation-container')].filter(c => c.querySelector('user-query'));
     const pairs = containers.length
         ? containers.map(c => ({ key: c.id, user: c.querySelector('user-query'), answers: [c.querySelector('model-response')] }))

@@ -1,6 +1,8 @@
-// One expression. ReadMuseViewsAsync reads its value as a MuseSnapshot with case-sensitive names
-// (Url, Messages: Sequence, Role, Response, ResponseMarkdown, HistoryMedia). The lower-case turns,
-// busy and editorReady are what the shared image and thread-export scripts read from a capture.
+// One expression. ReadMuseViewsAsync runs it alone and reads its value as a MuseSnapshot with
+// case-sensitive names (Url, Messages: Sequence, Role, Response, ResponseMarkdown, HistoryMedia).
+// The image snapshot and the thread export run it after DomMarkdown.js and read the lower-case
+// turns, busy and editorReady; domMarkdown then also hands the asked-for turns' pictures and files
+// to the export helpers. Run alone, the small converter below stands in for it.
 (() => {
   const markdown = (node) => {
     if (node.nodeType === 3) return node.nodeValue.replace(/\s+/g, ' ');
@@ -32,15 +34,19 @@
   const messages = nodes.map((n, index) => {
     const role = /^(user|human)$/i.test(n.getAttribute('data-message-author-role') || n.getAttribute('data-role') || '') ? 'user' : 'assistant';
     const text = (n.innerText || '').trim();
-    const md = markdown(n).replace(/[ \t]+\n/g, '\n').replace(/\n{3,}/g, '\n\n').trim();
+    const md = typeof domMarkdown === 'function' ? domMarkdown(n, text)
+      : markdown(n).replace(/[ \t]+\n/g, '\n').replace(/\n{3,}/g, '\n\n').trim();
     // The text is also the key the image snapshot is asked for, so it marks the messages with media.
     const media = role === 'assistant' && !!n.querySelector('img, a[download]');
-    return { Sequence: index, Role: role, Response: text, ResponseMarkdown: md || null, HistoryMedia: media ? text : null };
+    const box = n.getBoundingClientRect();
+    return { Sequence: index, Role: role, Response: text, ResponseMarkdown: md || null, HistoryMedia: media ? text : null, top: box.top, bottom: box.bottom };
   }).filter((m) => m.Response);
   return {
     Url: location.href,
-    Messages: messages,
-    turns: messages.map((m) => ({ key: m.Response, prompt: '', response: m.Response, responseMarkdown: m.ResponseMarkdown, role: m.Role })),
+    Messages: messages.map(({ top, bottom, ...m }) => m),
+    // The thread export asks for each turn's position while it scrolls.
+    turns: messages.map((m) => ({ key: m.Response, prompt: '', response: m.Response, responseMarkdown: m.ResponseMarkdown, role: m.Role,
+      ...(window.__melronexExportGeometry ? { top: m.top, bottom: m.bottom } : {}) })),
     busy: !!document.querySelector('button[aria-label*="Stop" i],button[aria-label*="停止"]'),
     editorReady: !!document.querySelector('textarea,[contenteditable="true"]'),
     error: null
