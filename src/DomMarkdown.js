@@ -1,9 +1,10 @@
 // Helpers the capture scripts share. They run as statements inside the function body that then
 // returns the capture expression, so none of them becomes a page global.
 // Screen-reader labels ("あなたのプロンプト", "You said"), buttons, icons and Gemini's thinking panel
-// are not conversation text.
+// are not conversation text. A display: contents wrapper has no box, so checkVisibility() says
+// false although its children show.
 const domHidden = el => el.matches('script,style,noscript,template,button,mat-icon,model-thoughts,[hidden],.cdk-visually-hidden,.sr-only,.visually-hidden,.code-block-decoration')
-    || (el.checkVisibility ? !el.checkVisibility() : false);
+    || (el.checkVisibility ? !el.checkVisibility() && el.ownerDocument.defaultView.getComputedStyle(el).display !== 'contents' : false);
 const domBlocks = new Set(['p', 'div', 'section', 'article', 'header', 'footer', 'main', 'figure', 'figcaption', 'details', 'summary', 'dl', 'dt', 'dd']);
 const domCollapse = value => String(value ?? '').replace(/\s+/g, ' ').trim();
 const domWanted = (list, key) => list === true || (Array.isArray(list) && list.includes(key));

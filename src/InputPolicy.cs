@@ -100,6 +100,9 @@ public sealed partial class InputGuard(WebView2 view)
         frames.Add(frame);
         frame.Destroyed += (_, _) => frames.Remove(frame);
         frame.FrameCreated += (_, e) => TrackFrame(e.Frame);
+        // The guard script runs in frames too, and a frame's postMessage reaches only the frame's
+        // own event, never the core's.
+        frame.WebMessageReceived += OnWebMessageReceived;
         // Counts the denial but does not raise Blocked.
         frame.PermissionRequested += (_, e) => { if (Policy.BlockMicrophone && e.PermissionKind == CoreWebView2PermissionKind.Microphone) { e.State = CoreWebView2PermissionState.Deny; e.SavesInProfile = false; RejectedMediaRequests++; } };
         // Runs again on each load so a new document in the frame gets the guard with the current

@@ -152,7 +152,8 @@ Reassess();return;
 }
 var verified=Verify(signed,nonce);
 anchorTick=Environment.TickCount64;anchorUtc=verified.ServerTimeUtc;
-envelope=signed;Claims=verified;useBlocked=false;
+// A refusal counts as a block, so Reassess keeps the server's reason in Message.
+envelope=signed;Claims=verified;useBlocked=!verified.Allowed;
 Directory.CreateDirectory(DeviceIdentity.Folder);Protect.Write(CacheFile,JsonSerializer.SerializeToUtf8Bytes(signed));
 // A stored site session the server has just accepted also carries the conversation sync.
 if(IsSite&&!ServerSync.Current.IsAuthenticated)ServerSync.Current.UseSiteSession(ServerUrl,siteSession.UserId,siteSession.Token,siteSession.DisplayName);

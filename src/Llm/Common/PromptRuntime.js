@@ -177,9 +177,12 @@ if (window.top === window) {
   };
 
   // Capture-phase listeners see the send before the page does; the host's own trusted Enter or
-  // click passes while a send is under way.
+  // click passes while a send is under way, and so does the AI workspace's request (marked by
+  // window.__melronexAiRequestId), which gets no added instruction on top of its own.
+  const handoff = () => Boolean(window.__melronexAiRequestId)
+    && melronex.editors().some(editor => melronex.read(editor).includes(window.__melronexAiRequestId));
   const hold = event => {
-    if (window.__melronexPromptMode !== 'inject' || melronex.passing) return false;
+    if (window.__melronexPromptMode !== 'inject' || melronex.passing || handoff()) return false;
     event.preventDefault();
     event.stopImmediatePropagation();
     if (!melronex.flow) run();

@@ -2,7 +2,8 @@
 // scrolled down step by step; every capture must overlap the turns already read, otherwise the
 // range is reported incomplete and the host saves nothing. The host waits at most 615 s.
 async capture => {
-    const started = Date.now(), title = (document.title || '').trim();
+    // A page without a title gives null, so the host heads the file with the provider's name.
+    const started = Date.now(), title = (document.title || '').trim() || null;
     const wait = ms => new Promise(done => setTimeout(done, ms));
     const progress = count => { try { window.chrome.webview.postMessage({ type: 'melronex-thread-export-progress', count }); } catch { } };
     const result = (error, turns, rangeComplete, issue, diagnostics, images, attachments) =>
