@@ -49,7 +49,7 @@ public static class BrowserFavorites{
  public static FavoriteSettings Settings{get;}=new();
  public sealed class FavoriteSettings{public string LastFolder{get;set;}="";}
  /// <summary>"未分類" stands for no folder, as the favorites list shows an empty one.</summary>
- public static void Add(List<BrowserFavorite> rows,string name,string url,string memo,string folder,bool bbs){if(!BrowserAddress.TryParse(url,out var uri))throw new InvalidDataException("HTTP/HTTPSのURLを指定してください。");string f=folder.Trim();rows.Add(new(name.Trim(),uri!.AbsoluteUri,f=="未分類"?"":f){Note=memo,Bbs=bbs,Created=DateTime.Now});}
+ public static void Add(List<BrowserFavorite> rows,string name,string url,string memo,string folder,bool bbs){if(string.IsNullOrWhiteSpace(name)||!BrowserAddress.TryParse(url,out var uri))throw new InvalidDataException("名前とHTTP/HTTPSのURLを指定してください。");string f=folder.Trim();rows.Add(new(name.Trim(),uri!.AbsoluteUri,f=="未分類"?"":f){Note=memo,Bbs=bbs,Created=DateTime.Now});}
  /// <summary>Built-in entries are protected from deletion; the caller shows the refusal.</summary>
  public static void Remove(List<BrowserFavorite> rows,string id){var f=rows.Single(r=>r.Id==id);if(f.IsBuiltIn)throw new InvalidOperationException("組み込みのお気に入りは削除できません。");rows.Remove(f);}
  /// <summary>The folder box offers "未分類" and the folder chosen last, which it starts on.</summary>
@@ -57,7 +57,7 @@ public static class BrowserFavorites{
  public static bool Edit(List<BrowserFavorite> rows,BrowserFavorite old){var name=new TextBox{Text=old.Name};var url=new TextBox{Text=old.Url};var memo=new TextBox{Text=old.Note,AcceptsReturn=true,Height=90,TextWrapping=TextWrapping.Wrap};var folder=new TextBox{Text=old.Folder};var bbs=new CheckBox{Content="掲示板として登録",IsChecked=old.Bbs,Margin=new Thickness(0,8,0,0)};var host=new StackPanel{Margin=new Thickness(12)};
   foreach(var(label,box)in new(string,Control)[]{("名称",name),("URL",url),("メモ",memo),("フォルダ",folder)}){host.Children.Add(new TextBlock{Text=label,Margin=new Thickness(0,8,0,0)});host.Children.Add(box);}host.Children.Add(bbs);
   var ok=new Button{Content="保存",Margin=new Thickness(0,10,0,0)};host.Children.Add(ok);var input=new Window{Title="お気に入りを編集",Width=360,SizeToContent=SizeToContent.Height,WindowStartupLocation=WindowStartupLocation.CenterOwner,Content=host,ResizeMode=ResizeMode.NoResize,Owner=Application.Current?.Windows.OfType<Window>().FirstOrDefault(w=>w.IsActive)};ok.Click+=(_,_)=>input.DialogResult=true;
-  if(input.ShowDialog()!=true)return false;if(!BrowserAddress.TryParse(url.Text,out var uri)){MessageBox.Show("名前とHTTP/HTTPSのURLを指定してください。","お気に入り");return false;}
+  if(input.ShowDialog()!=true)return false;if(string.IsNullOrWhiteSpace(name.Text)||!BrowserAddress.TryParse(url.Text,out var uri)){MessageBox.Show("名前とHTTP/HTTPSのURLを指定してください。","お気に入り");return false;}
   int i=rows.FindIndex(r=>r.Id==old.Id);if(i<0)return false;rows[i]=old with{Name=name.Text.Trim(),Url=uri!.AbsoluteUri,Note=memo.Text,Folder=folder.Text.Trim(),Bbs=bbs.IsChecked==true};return true;}
  /// <summary>Chromium Bookmarks files carry format number 1; the button tells which ones the version filter can match.</summary>
  public static void AddVersions(Panel panel,Window owner,string kind){var b=new Button{Content="対応バージョン",Margin=new Thickness(0,8,0,8)};b.Click+=(_,_)=>MessageBox.Show(owner,kind+" 形式: v1（SourceVersion が v1 の項目）","対応バージョン");panel.Children.Add(b);}

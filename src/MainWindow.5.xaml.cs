@@ -43,7 +43,8 @@ public partial class MainWindow
         capture.reportedPending = new HashSet<string>();
         capture.diagnosticTimer.Tick += capture.OnDiagnosticTick;
         capture.diagnosticTimer.Start();
-        Closed += capture.OnWindowClosed;
+        // Closing, because WindowClosed (Closed, wired first in XAML) disposes the views, and Log then reads core.Source.
+        Closing += capture.OnWindowClosed;
         capture.core.SourceChanged += capture.OnSourceChanged;
         // Handlers are attached before Network.enable, so events that arrive right after enabling
         // are not missed.

@@ -300,7 +300,7 @@ public partial class MainWindow
                 WindowStartupLocation=WindowStartupLocation.CenterOwner,Content=host,ResizeMode=ResizeMode.NoResize};
             host.Children.Add(ok);ok.Click+=(_,_)=>input.DialogResult=true;
             if(input.ShowDialog()==true)
-            {try{BrowserFavorites.Add(rows,name.Text,url.Text,"",folder.Text,bbs.IsChecked==true);
+            {try{BrowserFavorites.Add(rows,name.Text,url.Text,memo.Text,folder.Text,bbs.IsChecked==true);
                     BrowserFavorites.Settings.LastFolder=folder.Text.Trim();BrowserFavorites.Save(rows);Refresh();}
             catch(Exception ex){ShowNotice("追加できません: "+ex.Message);}}
         }

@@ -220,8 +220,8 @@ public static class WordHistoryExport {
             // column is 1338 and the rest are 1337.
             int[] widths = [.. Enumerable.Range(0, columns).Select(i => 9360 / columns + (i < 9360 % columns ? 1 : 0))];
             var cellMar = E("tblCellMar",
-                E("top", A("w", 80), A("type", "dxa")), E("bottom", A("w", 80), A("type", "dxa")),
-                E("start", A("w", 120), A("type", "dxa")), E("end", A("w", 120), A("type", "dxa")));
+                E("top", A("w", 80), A("type", "dxa")), E("start", A("w", 120), A("type", "dxa")),
+                E("bottom", A("w", 80), A("type", "dxa")), E("end", A("w", 120), A("type", "dxa")));
             var borders = E("tblBorders", ("top left bottom right insideH insideV").Split(' ').Select(n =>
                 E(n, A("val", "single"), A("sz", 4), A("color", "CBD5E1"))));
             var tbl = E("tbl", E("tblPr", E("tblW", A("w", 9360), A("type", "dxa")), E("tblInd", A("w", 120), A("type", "dxa")),
@@ -231,7 +231,7 @@ public static class WordHistoryExport {
                 if (r == 0) row.Add(E("trPr", E("tblHeader")));
                 for (int c = 0; c < columns; c++) {
                     var cellProps = E("tcPr", E("tcW", A("w", widths[c]), A("type", "dxa")));
-                    if (r == 0) cellProps.Add(E("shd", A("fill", "E8EEF5")));
+                    if (r == 0) cellProps.Add(E("shd", A("val", "clear"), A("fill", "E8EEF5")));
                     // Rows shorter than the widest row are padded with empty cells.
                     row.Add(E("tc", cellProps, Paragraph(c < rows[r].Length ? rows[r][c] : "", r == 0 ? "TableHeader" : "TableText")));
                 }
@@ -356,7 +356,7 @@ public static class WordHistoryExport {
             var styles = E("styles", E("docDefaults", E("rPrDefault", E("rPr", E("rFonts",
                 A("ascii", "Calibri"), A("hAnsi", "Calibri"), A("eastAsia", "Yu Gothic")), Val("sz", 22), Val("szCs", 22),
                 E("lang", A("val", "en-US"), A("eastAsia", "ja-JP")))), E("pPrDefault", E("pPr",
-                E("spacing", A("before", 0), A("after", 120), A("line", 300), A("lineRule", "auto")), E("widowControl")))));
+                E("widowControl"), E("spacing", A("before", 0), A("after", 120), A("line", 300), A("lineRule", "auto"))))));
             // Sizes are in half-points, so 22 is 11 pt and the code size of 19 is 9.5 pt.
             Style("Normal", 22, 0, 120); Style("Title", 40, 0, 160, "1F4D78", true, true);
             Style("Subtitle", 20, 0, 120, "526174"); Style("Heading1", 32, 360, 200, "2E74B5", true, true);
@@ -366,11 +366,11 @@ public static class WordHistoryExport {
             return styles;
             void Style(string id, int size, int before, int after, string color = "1F2937", bool bold = false, bool keep = false) {
                 var p = E("pPr", E("spacing", A("before", before), A("after", after), A("line", 300), A("lineRule", "auto")));
-                if (keep) p.Add(E("keepNext"), E("keepLines"));
+                if (keep) p.AddFirst(E("keepNext"), E("keepLines"));
                 // The outline level comes from the style's last digit, so Heading1 gets 0.
                 if (id.StartsWith("Heading")) p.Add(Val("outlineLvl", int.Parse(id[^1..]) - 1));
-                var rpr = E("rPr", Val("sz", size), Val("color", color));
-                if (bold) rpr.Add(E("b"));
+                var rpr = E("rPr", Val("color", color), Val("sz", size));
+                if (bold) rpr.AddFirst(E("b"));
                 var st = E("style", A("type", "paragraph"), A("styleId", id), Val("name", id));
                 if (id == "Normal") st.Add(A("default", 1)); else st.Add(Val("basedOn", "Normal"));
                 st.Add(p, rpr);

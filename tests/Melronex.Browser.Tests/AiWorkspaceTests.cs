@@ -159,6 +159,10 @@ public class AiWorkspaceTests
         Assert.Contains("<w:tbl>", document);
         Assert.Matches("TableHeader\" ?/>.*項目", document);
         Assert.Matches("Code\" ?/>.*print\\('x'\\)", document);
+        // The parts keep the Open XML schema's child order and required values, which Word checks.
+        Assert.Matches("<w:top [^>]*/><w:start .*<w:shd w:val=\"clear\"", document);
+        using var styles = new StreamReader(zip.GetEntry("word/styles.xml")!.Open());
+        Assert.Matches("<pPr><widowControl />.*Heading1.*?pPr><(\\w+:)?keepNext />.*?rPr><(\\w+:)?b />", styles.ReadToEnd());
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(path)!, "*.tmp"));
         Assert.Throws<ArgumentException>(() => WordHistoryExport.WriteArtifact(Path.ChangeExtension(path, ".md"), "t", "p", "x"));
     }

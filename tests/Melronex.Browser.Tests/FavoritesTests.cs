@@ -30,6 +30,9 @@ public class FavoritesTests
         Assert.Throws<InvalidDataException>(() => BrowserFavorites.Save([.. saved, new BrowserFavorite("Bad", "ftp://example.com/")]));
         Assert.Equal(saved.Count, BrowserFavorites.Load().Count);
         Assert.Throws<InvalidDataException>(() => BrowserFavorites.Add(saved, "Bad", "file:///c:/x", "", "", false));
+        // A nameless entry is refused before it joins the rows, which Save would then refuse whole.
+        Assert.Throws<InvalidDataException>(() => BrowserFavorites.Add(saved, " ", "https://example.com/y", "", "", false));
+        BrowserFavorites.Save(saved);
 
         Assert.Throws<InvalidOperationException>(() => BrowserFavorites.Remove(saved, saved[0].Id));
         BrowserFavorites.Remove(saved, added.Id);
