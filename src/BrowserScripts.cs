@@ -30,13 +30,9 @@ public static class BrowserScripts
 
     public static string HistoryInsert()
     {
-        using var manifest = JsonDocument.Parse(ReadText("Llm/prompt-manifest.json"));
-        string[] files = manifest.RootElement.GetProperty("historyScripts").EnumerateArray()
-            .Select(item => ReadText("Llm/" + item.GetString()))
-            .ToArray();
         // HistoryInsert.js follows return, so it must be one expression, and the whole script
         // evaluates to it.
-        return "(() => {\nconst melronex = {};\n" + string.Join("\n", files) + "\nreturn " + ReadText("Llm/Common/HistoryInsert.js") + ";\n})();";
+        return "(() => {\nconst melronex = {};\n" + HistoryScripts() + "\nreturn " + ReadText("Llm/Common/HistoryInsert.js") + ";\n})();";
     }
 
     /// <summary>
@@ -44,15 +40,14 @@ public static class BrowserScripts
     /// evaluates to AiHandoff.js's function, which MainWindow.WriteJson calls with the request; the
     /// parentheses keep the comments in front of it from ending the return.
     /// </summary>
-    public static string AiHandoff
+    public static string AiHandoff =>
+        "(() => {\nconst melronex = {};\n" + HistoryScripts() + "\nreturn (\n" + ReadText("Llm/Common/AiHandoff.js") + "\n);\n})()";
+
+    // The chat input helpers that prompt-manifest.json lists for the history transfer, in order.
+    private static string HistoryScripts()
     {
-        get
-        {
-            using var manifest = JsonDocument.Parse(ReadText("Llm/prompt-manifest.json"));
-            string[] files = manifest.RootElement.GetProperty("historyScripts").EnumerateArray()
-                .Select(item => ReadText("Llm/" + item.GetString()))
-                .ToArray();
-            return "(() => {\nconst melronex = {};\n" + string.Join("\n", files) + "\nreturn (\n" + ReadText("Llm/Common/AiHandoff.js") + "\n);\n})()";
-        }
+        using var manifest = JsonDocument.Parse(ReadText("Llm/prompt-manifest.json"));
+        return string.Join("\n", manifest.RootElement.GetProperty("historyScripts").EnumerateArray()
+            .Select(item => ReadText("Llm/" + item.GetString())));
     }
 }
