@@ -72,6 +72,26 @@ public partial class MainWindow
         capture.Log("NetworkCaptureEnabled", "", new { Version = "v2" }, "Information", null);
     }
 
+    /// <summary>
+    /// Runs the provider's capture script on the core, for the capture loop and AiSnapshot alike;
+    /// Known is how many submissions the page was told about.
+    /// </summary>
+    private async Task<(string Json, int Known)> RunCaptureScriptAsync(CoreWebView2 core, CaptureProvider provider)
+    {
+        var known = submissionRecords
+            .Where(pair => pair.Key.Item1 == core)
+            .Select(pair => new { pair.Value.SubmissionId, pair.Value.UserPrompt, pair.Value.AddedPrompt, pair.Value.SubmittedPrompt, pair.Value.PromptTemplateVersion })
+            .ToArray();
+        if (!SnapshotScripts.TryGetValue(provider.Script, out var script))
+            SnapshotScripts[provider.Script] = script = ReadCaptureScript(provider.Script);
+        // Known submissions are placed in a page global before the script runs. Script errors come
+        // back as a result object rather than a rejection. If the call runs past 15 s, WaitAsync
+        // throws TimeoutException.
+        var json = await core.ExecuteScriptAsync("(() => { try { window.__melronexKnownSubmissions = " + JsonSerializer.Serialize(known) + ";\n" + script + "; } catch (error) { return { error: '画面取得処理でエラーが発生しました。', diagnostics: { errorName: error.name, stack: String(error.stack || '').split('\\n').slice(1, 5) } }; } })()")
+            .WaitAsync(TimeSpan.FromSeconds(15));
+        return (json, known.Length);
+    }
+
     private async Task ReadConversationAsync(bool captureImages = true)
     {
         if (MuseHistory.IsMuse(Web.CoreWebView2?.Source))
@@ -103,18 +123,8 @@ public partial class MainWindow
         var source = Web.CoreWebView2.Source;
         localIdentities[captureView.CoreWebView2].Observe(source);
         var localSession = localIdentities[captureView.CoreWebView2].LocalSessionId;
-        var known = submissionRecords
-            .Where(pair => pair.Key.Item1 == captureView.CoreWebView2)
-            .Select(pair => new { pair.Value.SubmissionId, pair.Value.UserPrompt, pair.Value.AddedPrompt, pair.Value.SubmittedPrompt, pair.Value.PromptTemplateVersion })
-            .ToArray();
-        if (!SnapshotScripts.TryGetValue(provider.Script, out var script))
-            SnapshotScripts[provider.Script] = script = ReadCaptureScript(provider.Script);
         captureStage = "execute-dom-script";
-        // Known submissions are placed in a page global before the script runs. Script errors come
-        // back as a result object rather than a rejection. If the call runs past 15 s, WaitAsync
-        // throws TimeoutException.
-        var json = await Web.CoreWebView2.ExecuteScriptAsync("(() => { try { window.__melronexKnownSubmissions = " + JsonSerializer.Serialize(known) + ";\n" + script + "; } catch (error) { return { error: '画面取得処理でエラーが発生しました。', diagnostics: { errorName: error.name, stack: String(error.stack || '').split('\\n').slice(1, 5) } }; } })()")
-            .WaitAsync(TimeSpan.FromSeconds(15));
+        var (json, known) = await RunCaptureScriptAsync(captureView.CoreWebView2, provider);
         // The script call is awaited, and meanwhile the window may close, the view may be
         // replaced, or the page may navigate. In any of those cases the result is dropped, so
         // turns are never filed under the wrong page.
@@ -135,7 +145,7 @@ public partial class MainWindow
                 provider.Version,
                 LocalSessionId = localSession,
                 TabId = localIdentities[captureView.CoreWebView2].TabId,
-                KnownSubmissions = known.Length,
+                KnownSubmissions = known,
                 State = snapshot.Error != null ? "elements-unavailable" : (snapshot.Turns?.Length ?? 0) == 0 ? "waiting-for-conversation" : "detected",
                 snapshot.Busy,
                 snapshot.EditorReady,

@@ -454,20 +454,13 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The provider capture script, run as the capture loop runs it (known submissions first,
-    /// errors as a result object, 15 s at most). A page the script cannot read throws its error.
+    /// The provider capture script, run through the capture loop's own call. A page the script
+    /// cannot read throws its error.
     /// </summary>
     private async Task<GeminiSnapshot> AiSnapshot(CoreWebView2 core)
     {
         var provider = CaptureProvider.ForUrl(core.Source) ?? throw new InvalidOperationException("対応するLLMの会話画面を開いてください。");
-        var known = submissionRecords
-            .Where(pair => pair.Key.Item1 == core)
-            .Select(pair => new { pair.Value.SubmissionId, pair.Value.UserPrompt, pair.Value.AddedPrompt, pair.Value.SubmittedPrompt, pair.Value.PromptTemplateVersion })
-            .ToArray();
-        if (!SnapshotScripts.TryGetValue(provider.Script, out var script))
-            SnapshotScripts[provider.Script] = script = ReadCaptureScript(provider.Script);
-        var json = await core.ExecuteScriptAsync("(() => { try { window.__melronexKnownSubmissions = " + JsonSerializer.Serialize(known) + ";\n" + script + "; } catch (error) { return { error: '画面取得処理でエラーが発生しました。' }; } })()")
-            .WaitAsync(TimeSpan.FromSeconds(15));
+        var (json, _) = await RunCaptureScriptAsync(core, provider);
         var snapshot = JsonSerializer.Deserialize<GeminiSnapshot>(json, CaptureJson) ?? throw new InvalidOperationException("画面を取得できませんでした。");
         return snapshot.Error is null ? snapshot : throw new InvalidOperationException(snapshot.Error);
     }
