@@ -25,7 +25,8 @@ public static class BrowserFavorites{
  /// </summary>
  public static BrowserFavorite[] ReadEdge(string file,string root,string directory,string label,int limit=int.MaxValue){using var doc=JsonDocument.Parse(File.ReadAllText(file));var result=new List<BrowserFavorite>();
  // Chromium writes the file format's number at the top and each entry's date_added as microseconds since 1601-01-01 UTC.
- string version="v"+(doc.RootElement.TryGetProperty("version",out var v)?v.ToString():"");string note=label+" "+directory;
+ // An Edge profile is labelled by its directory name, so the memo names it once.
+ string version="v"+(doc.RootElement.TryGetProperty("version",out var v)?v.ToString():"");string note=label==directory?label:label+" "+directory;
  void Walk(JsonElement node,string folder){if(result.Count>=limit)return;string n=node.TryGetProperty("name",out var name)?name.GetString()??"":"";if(node.TryGetProperty("type",out var t)&&t.GetString()=="url"&&node.TryGetProperty("url",out var u)&&BrowserAddress.TryParse(u.GetString()??"",out var uri))result.Add(new(string.IsNullOrWhiteSpace(n)?uri!.Host:n,uri!.AbsoluteUri,folder){Note=note,SourceVersion=version,Created=node.TryGetProperty("date_added",out var d)&&long.TryParse(d.GetString(),out var micro)&&micro>0?DateTime.FromFileTimeUtc(micro*10):DateTime.MinValue});if(node.TryGetProperty("children",out var children))foreach(var child in children.EnumerateArray())Walk(child,string.IsNullOrEmpty(folder)?n:folder+"/"+n);}foreach(var r in doc.RootElement.GetProperty("roots").EnumerateObject())if(r.Value.ValueKind==JsonValueKind.Object)Walk(r.Value,"");return result.ToArray();}
  /// <summary>
  /// Existing entries come first, so on a duplicate URL (ordinal, case-sensitive) the existing name

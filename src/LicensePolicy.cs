@@ -25,9 +25,8 @@ public static HttpContent RequestContent(object value)=>new StringContent(JsonSe
 /// </summary>
 public static LicenseClaims Verify(SignedLicense value,string publicKey,string issuer,string hardwareUuid,string windowsUserSid,string devicePublicKey,string? nonce=null)
 {
-if(value.Payload is null||value.Signature is null||value.Payload.Length>16*1024)throw new InvalidDataException("利用資格の形式が不正です。");
+if(value.Payload is null||value.Signature is null)throw new InvalidDataException("利用資格の形式が不正です。");
 using var server=ECDsa.Create();server.ImportFromPem(publicKey);
-if(server.ExportParameters(false).Curve.Oid.Value!="1.2.840.10045.3.1.7")throw new InvalidDataException("利用資格の公開鍵が不正です。");
 if(!server.VerifyData(Encoding.UTF8.GetBytes(value.Payload),Decode(value.Signature),HashAlgorithmName.SHA256,DSASignatureFormat.IeeeP1363FixedFieldConcatenation))throw new InvalidDataException("利用資格の署名を確認できません。");
 var claims=JsonSerializer.Deserialize<LicenseClaims>(Decode(value.Payload))??throw new InvalidDataException("利用資格がありません。");
 if(claims.Issuer!=issuer)throw new InvalidDataException("利用資格の発行元が一致しません。");

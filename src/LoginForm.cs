@@ -98,7 +98,7 @@ public sealed class LoginForm : StackPanel
                 complete();
             }
             catch (Exception error)
-            // IOException messages (licence, site or service refusals) are shown as they are, as
+            // IOException messages (license, site or service refusals) are shown as they are, as
             // the startup window does; any other failure shows the generic text.
             { diagnostics.Fail(error); status.Text = error is IOException ? error.Message : "ログインできませんでした。接続先・ID・パスワードを確認してください。"; }
             finally { password.Clear(); IsEnabled = true; }

@@ -389,7 +389,7 @@ public partial class MainWindow
             // Messages longer than 100_000 characters are left out of the view.
             foreach (var message in records.Where(r => r.Url == selected && r.Text.Length <= 100_000))
             {
-                messages.Children.Add(new TextBlock { Text = $"[{message.Role}] {message.UpdatedAt}", FontWeight = FontWeights.Bold });
+                messages.Children.Add(new TextBlock { Text = $"[{message.Role}] {message.CreatedAt}", FontWeight = FontWeights.Bold });
                 if (!string.IsNullOrWhiteSpace(message.ResponseMarkdown))
                 {
                     var label = message.Role == "user" ? "質問" : "回答";

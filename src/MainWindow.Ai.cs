@@ -365,8 +365,9 @@ public partial class MainWindow
     private void RefreshAiTemplates()
     {
         List<AiTemplate> templates;
+        string? problem = null;
         try { templates = AiWorkspace.Read(); }
-        catch (Exception ex) { templates = []; UpdateAiPromptState("プロンプトを読み込めません：" + ex.Message); }
+        catch (Exception ex) { templates = []; problem = "プロンプトを読み込めません：" + ex.Message; }
         var provider = CaptureProvider.ForUrl(Web.CoreWebView2?.Source)?.Name;
         var purpose = AiPurposeChoice.SelectedItem as string;
         var previous = SelectedAiTemplate?.Id;
@@ -383,6 +384,8 @@ public partial class MainWindow
         finally { refreshingAi = false; }
         // As in ApplyPaidFeatureVisibility: the template choice and the workspace need a purpose.
         AiTemplateChoice.IsEnabled = AiWorkspaceButton.IsEnabled = AiGenerateButton.IsEnabled = LicenseRuntime.Current.PaidFeatures && purpose != AiDisabledPurpose;
+        // The refill raised no selection events, so the applied-template line follows the page here.
+        UpdateAiPromptState(problem);
     }
 
     private void UpdateAiPromptState(string? text) =>

@@ -1,16 +1,35 @@
 using System.Windows;
 using System.Windows.Controls;
+using Markdig;
+using Markdig.Syntax;
+using Markdig.Syntax.Inlines;
+using Markdig.Wpf;
 
 namespace Melronex.Browser;
 
 /// <summary>
-/// Shows Markdown as its plain source. The served WPF package (Markdig.Wpf 0.5.0.1) builds an
-/// image from every image link at once, and a relative link such as a saved attachment
-/// ({Id}_attachments_xxxxxxxx/figure-001.png) has no base address there, so it would fail the
-/// whole history window.
+/// Renders a Muse message's Markdown with Markdig.Wpf. Saved pictures and files are linked
+/// relative to MuseHistory.Root ({Id}_attachments_xxxxxxxx/figure-001.png), which has no base
+/// address in the window, so such a link is pointed at its file when the file exists. Other links
+/// stay as they are: WPF loads a relative image late and leaves it empty when it fails, while an
+/// absolute address of a missing file would throw while rendering.
 /// </summary>
 public static class MarkdownRenderer
 {
-    public static FrameworkElement Render(string markdown) =>
-        new TextBlock { Text = markdown, TextWrapping = TextWrapping.Wrap };
+    public static FrameworkElement Render(string markdown)
+    {
+        var builder = new MarkdownPipelineBuilder().UseSupportedExtensions();
+        builder.DocumentProcessed += document =>
+        {
+            foreach (var link in document.Descendants<LinkInline>())
+            {
+                if (Uri.TryCreate(link.Url, UriKind.Relative, out _)
+                    && Path.Combine(MuseHistory.Root, Uri.UnescapeDataString(link.Url)) is var file && File.Exists(file))
+                {
+                    link.Url = new Uri(file).AbsoluteUri;
+                }
+            }
+        };
+        return new FlowDocumentScrollViewer { Document = Markdig.Wpf.Markdown.ToFlowDocument(markdown, builder.Build()) };
+    }
 }

@@ -39,11 +39,14 @@ public static class MuseHistory
 
     /// <summary>
     /// Records kept without an owner, plus those of the account now in use, by page and position.
+    /// A page captured signed out and again signed in has a record under each key, so only one
+    /// per page and position is shown: the account's, which the sync and saved media follow.
     /// </summary>
     public static List<MuseRecord> ReadVisible()
     {
         var (server, user) = Owner();
         return ReadAll().Where(r => r.SyncUserId == null || (r.SyncServer == server && r.SyncUserId == user))
+            .GroupBy(r => (r.Url, r.Sequence)).Select(g => g.OrderBy(r => r.SyncUserId == null).First())
             .OrderBy(r => r.Url, StringComparer.Ordinal).ThenBy(r => r.Sequence).ThenBy(r => r.CreatedAt).ToList();
     }
 

@@ -133,7 +133,7 @@ public sealed class StartupWindow : Window
             if (LicenseRuntime.Current.IsSite) await LicenseRuntime.Current.LoginSiteAsync(id, password);
             else await LicenseRuntime.Current.LoginGeneralAsync(id, password);
             await LicenseRuntime.Current.RefreshAsync();
-            // A denied or unsynchronised result is raised as IOException with the licence message,
+            // A denied or unsynchronised result is raised as IOException with the license message,
             // which the login form shows while it stays open.
             if (!LicenseRuntime.Current.Allowed || !ServerSync.Current.IsAuthenticated) throw new IOException(LicenseRuntime.Current.Message);
             return true;

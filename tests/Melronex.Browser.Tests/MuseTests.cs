@@ -4,6 +4,8 @@ using Xunit;
 
 namespace Melronex.Browser.Tests;
 
+// ReadVisible follows the process-wide ServerSync.Current, which one test here signs in.
+[Collection(nameof(HistorySplitTests))]
 public class MuseTests
 {
     private static MuseSnapshot Snapshot(string url, string answer) => new()
@@ -33,6 +35,25 @@ public class MuseTests
         Assert.Equal(first.Select(r => r.Id), second.Select(r => r.Id));
         Assert.Equal([1L, 2L], second.Select(r => r.Revision));
         Assert.Equal(("質問", "回答の続き", "**回答の続き**"), (second[0].Prompt, second[1].Response, second[1].ResponseMarkdown));
+    }
+
+    [Fact]
+    public void APageCapturedSignedOutAndAgainSignedInIsListedOnce()
+    {
+        var url = "https://muse.ai/c/" + Guid.NewGuid().ToString("N");
+        MuseHistory.Save(Snapshot(url, "回答"));
+        var user = Guid.NewGuid().ToString();
+        ServerSync.Current.UseSiteSession("https://sync.example/", user, "token", "利用者");
+        try
+        {
+            MuseHistory.Save(Snapshot(url, "回答"));
+            var visible = MuseHistory.ReadVisible().Where(r => r.Url == url).ToList();
+            Assert.Equal([(0, user), (1, user)], visible.Select(r => (r.Sequence, r.SyncUserId)));
+        }
+        finally
+        {
+            ServerSync.Current.ResetForStartup();
+        }
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Jint;
 using Xunit;
 
 namespace Melronex.Browser.Tests;
@@ -30,8 +31,8 @@ public class PromptTests
         var lines = header.TrimEnd('\r', '\n').Split('\n');
         Assert.Equal("[MELRONEX LOCAL PROMPT TEST v1]", lines[0].TrimEnd('\r'));
         Assert.Equal(Label, lines[^1].TrimEnd('\r'));
-        // The page sends the header with the question after it; the history shows the question
-        // alone, even when the header was added twice.
+        // The runtime never adds this header: it only refuses a question that already starts with
+        // it. A question recorded with the header, pasted by hand, transfers alone, even twice.
         Assert.Equal("東京の天気は？", HistoryStorage.TransferText(new ConversationRecord { Provider = "ChatGPT Web", Prompt = header + "東京の天気は？" }));
         Assert.Equal("東京の天気は？", HistoryStorage.TransferText(new ConversationRecord { Provider = "ChatGPT Web", Prompt = header + header + "東京の天気は？" }));
         // A header with nothing after it is the whole question and stays.
@@ -61,6 +62,45 @@ public class PromptTests
         // Halves that differ are a real question that starts with the label.
         var unequal = "あなたのプロンプト 売上を 要約して";
         Assert.Equal(unequal, HistoryStorage.TransferText(new ConversationRecord { Provider = "Gemini Web", Prompt = unequal }));
+    }
+
+    // A page with one chat input and one send button, whatever the site's selectors name.
+    private const string FakePage = """
+        class Node {}
+        class HTMLElement extends Node {}
+        class HTMLTextAreaElement extends HTMLElement {}
+        class HTMLInputElement extends HTMLElement {}
+        const shown = element => Object.assign(element, { isConnected: true, getClientRects: () => [{}], contains: node => node === element });
+        const editor = shown(Object.assign(new HTMLTextAreaElement(), { value: '要約して', closest: () => null }));
+        const button = shown(Object.assign(new HTMLElement(), { closest: () => button, getAttribute: () => null }));
+        const document = { querySelectorAll: selector => selector.includes('button') ? [button] : [editor] };
+        const getComputedStyle = () => ({ visibility: 'visible' });
+        const setTimeout = () => 0, clearTimeout = () => {};
+        const posted = [], listeners = {};
+        const window = { __melronexPromptMode: 'inject', chrome: { webview: { postMessage: message => posted.push(message.state ?? message.type) } },
+          addEventListener: (type, listener) => { listeners[type] = listener; } };
+        window.top = window;
+        const event = { key: 'Enter', keyCode: 13, target: editor, held: false, preventDefault() { event.held = true; }, stopImmediatePropagation() {} };
+        """;
+
+    [Theory]
+    [InlineData("https://chatgpt.com/c/1")]
+    [InlineData("https://gemini.google.com/app")]
+    [InlineData("https://copilot.microsoft.com/")]
+    [InlineData("https://muse.ai/c/1")]
+    [InlineData("https://chat.openai.com/")]
+    [InlineData("http://chatgpt.com/")]
+    [InlineData("https://forum.example.com/thread")]
+    public void PromptRuntimeHoldsSendsOnlyWhereTheHostAnswers(string url)
+    {
+        var page = new Uri(url);
+        var engine = new Engine().Execute(FakePage + $"const location = {{ protocol: '{page.Scheme}:', hostname: '{page.Host}', href: '{url}' }};");
+        // The host installs the runtime with the test prompt in place of its placeholder.
+        engine.Execute(BrowserScripts.PromptRuntime().Replace("__MELRONEX_PROMPT_JSON__", System.Text.Json.JsonSerializer.Serialize(BrowserScripts.ReadText("TestPrompt.txt"))));
+        engine.Execute("listeners.keydown?.(event);");
+        var answered = CaptureProvider.ForPromptUrl(url) is not null;
+        Assert.Equal(answered, engine.Evaluate("event.held").AsBoolean());
+        Assert.Equal(answered ? "ready,preparing,melronex-prepare-prompt" : "", engine.Evaluate("posted.join()").AsString());
     }
 
     [Fact]

@@ -1,12 +1,16 @@
 // Chat input helpers shared by the prompt runtime and the history transfer. Each site's composer
 // is named by its own selectors, so a page with several editable areas (mail, documents) is only
-// touched where its chat input is.
+// touched where its chat input is. Only the https hosts whose prompt messages the host answers
+// (CaptureProvider.ForPromptUrl) are sites: elsewhere no chat input is found and the prompt
+// runtime stays out of the page.
 melronex.site = () => {
   const host = location.hostname;
+  if (location.protocol !== 'https:') return null;
   if (/^(gemini|mail|docs|admin)\.google\.com$/.test(host)) return 'gemini';
-  if (host === 'chatgpt.com' || host === 'chat.openai.com') return 'chatgpt';
+  if (host === 'chatgpt.com') return 'chatgpt';
   if (host === 'copilot.microsoft.com' || host === 'copilot.com') return 'copilot';
-  return 'other';
+  if (host === 'muse.ai') return 'muse';
+  return null;
 };
 melronex.selectors = {
   gemini: {
@@ -21,7 +25,7 @@ melronex.selectors = {
     editors: ['textarea#userInput', 'textarea[data-testid="composer-input"]'],
     buttons: ['button[data-testid="submit-button"]'],
   },
-  other: {
+  muse: {
     editors: ['textarea', '[contenteditable="true"][role="textbox"]'],
     buttons: ['button[type="submit"]', 'button[aria-label*="送信"]', 'button[aria-label*="Send"]'],
   },
@@ -30,7 +34,7 @@ melronex.visible = element => element.isConnected && element.getClientRects().le
   && getComputedStyle(element).visibility !== 'hidden';
 melronex.find = kind => {
   const found = new Set();
-  for (const selector of melronex.selectors[melronex.site()][kind]) {
+  for (const selector of melronex.selectors[melronex.site()]?.[kind] ?? []) {
     for (const element of document.querySelectorAll(selector)) {
       if (melronex.visible(element)) found.add(element);
     }

@@ -1,7 +1,9 @@
 // The page side of the host's prompt protocol. While window.__melronexPromptMode is 'inject', a
 // send from the chat input is held: the host prepares the prompt, records the submission, types
 // the combined text through trusted input and sends it. In 'normal' mode the page's own send runs.
-if (window.top === window) {
+// Only the sites whose messages the host answers get the runtime; on any other page it posts
+// nothing and holds nothing, so the page's own send runs untouched.
+if (window.top === window && melronex.site()) {
   melronex.testPrompt = __MELRONEX_PROMPT_JSON__;
   melronex.flow = null;
   melronex.passing = false;
@@ -40,11 +42,20 @@ if (window.top === window) {
     return start.startsWith(lines[0]) || text.includes(lines[lines.length - 1])
       || (local.length > 0 && start.startsWith(local));
   };
+  // How the editor shows the text: a field's value, the rendered text, and the pieces it keeps
+  // uneditable (chips, mentions).
+  const display = element => ({
+    valueLength: melronex.isField(element) ? element.value.length : -1,
+    textContentLength: (element.textContent ?? '').length,
+    nonEditableChildren: element.querySelectorAll('[contenteditable="false"]').length,
+  });
   const comparison = (element, expected) => {
     const actual = melronex.fold(melronex.read(element));
     const wanted = melronex.fold(expected);
     let offset = 0;
     while (offset < actual.length && offset < wanted.length && actual[offset] === wanted[offset]) offset++;
+    // Invisible format characters and changed punctuation are what editors most often add.
+    const difference = actual.slice(offset);
     return {
       inputLength: melronex.read(element).length,
       expectedLength: expected.length,
@@ -54,9 +65,9 @@ if (window.top === window) {
       actualDifferenceLength: actual.length - offset,
       expectedDifferenceLength: wanted.length - offset,
       boundaryMarkerCount: actual.split(lines[lines.length - 1]).length - 1,
-      valueLength: melronex.isField(element) ? element.value.length : -1,
-      textContentLength: (element.textContent ?? '').length,
-      nonEditableChildren: element.querySelectorAll('[contenteditable="false"]').length,
+      differenceFormatCount: (difference.match(/\p{Cf}/gu) ?? []).length,
+      differencePunctuationCount: (difference.match(/\p{P}/gu) ?? []).length,
+      ...display(element),
     };
   };
 
@@ -88,8 +99,11 @@ if (window.top === window) {
     return hit && buttons[0].contains(hit) ? { mode: 'enter', x, y } : { mode: 'enter', x: -1, y: -1 };
   };
 
+  // The waiting notice and the send confirmation name ChatGPT, whose send alone is watched until
+  // the text leaves the input.
   const send = async (flow, text, counts) => {
-    state('awaiting-send');
+    const chatgpt = melronex.site() === 'chatgpt';
+    if (chatgpt) state('awaiting-send');
     if (!await until(() => melronex.buttons().filter(melronex.enabled).length === 1, 5000)) {
       fail('send-unavailable', { retryable: true, buttonCount: melronex.buttons().length });
     }
@@ -108,7 +122,7 @@ if (window.top === window) {
         const editor = melronex.editors()[0];
         return !editor || !melronex.same(melronex.read(editor), text);
       };
-      if (!await until(left, 8000)) fail('send-unconfirmed', { retryable: true });
+      if (chatgpt && !await until(left, 8000)) fail('send-unconfirmed', { retryable: true });
     } finally {
       melronex.passing = false;
     }
@@ -164,6 +178,7 @@ if (window.top === window) {
       if (!await until(() => melronex.same(melronex.read(flow.editor), prompt.SubmittedPrompt), 2000)) {
         fail('input-failed', comparison(flow.editor, prompt.SubmittedPrompt));
       }
+      post({ type: 'melronex-prompt-display-diagnostic', diagnostics: display(flow.editor) });
       melronex.verified = { id, href: location.href, text: prompt.SubmittedPrompt };
       await send(flow, prompt.SubmittedPrompt, counts);
     } catch (error) {
