@@ -16,7 +16,13 @@ namespace Melronex.Browser;
 /// </summary>
 public static class MarkdownRenderer
 {
-    public static FrameworkElement Render(string markdown)
+    // Built once: the link rewrite reads only MuseHistory.Root, so every message shares it.
+    private static readonly MarkdownPipeline Pipeline = Build();
+
+    public static FrameworkElement Render(string markdown) =>
+        new FlowDocumentScrollViewer { Document = Markdig.Wpf.Markdown.ToFlowDocument(markdown, Pipeline) };
+
+    private static MarkdownPipeline Build()
     {
         var builder = new MarkdownPipelineBuilder().UseSupportedExtensions();
         builder.DocumentProcessed += document =>
@@ -30,6 +36,6 @@ public static class MarkdownRenderer
                 }
             }
         };
-        return new FlowDocumentScrollViewer { Document = Markdig.Wpf.Markdown.ToFlowDocument(markdown, builder.Build()) };
+        return builder.Build();
     }
 }

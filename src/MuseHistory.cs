@@ -47,7 +47,7 @@ public static class MuseHistory
         var (server, user) = Owner();
         return ReadAll().Where(r => r.SyncUserId == null || (r.SyncServer == server && r.SyncUserId == user))
             .GroupBy(r => (r.Url, r.Sequence)).Select(g => g.OrderBy(r => r.SyncUserId == null).First())
-            .OrderBy(r => r.Url, StringComparer.Ordinal).ThenBy(r => r.Sequence).ThenBy(r => r.CreatedAt).ToList();
+            .OrderBy(r => r.Url, StringComparer.Ordinal).ThenBy(r => r.Sequence).ToList();
     }
 
     /// <summary>
