@@ -85,7 +85,7 @@ public partial class MainWindow
         AddressBox.Text = core.Source;
         UpdateLlmSelection(core.Source);
         var capture = CaptureProvider.ForPromptUrl(core.Source);
-        PromptInjectionEnabled.IsEnabled = true;
+        PromptInjectionEnabled.IsEnabled = capture is not null;
         // For the workspace capture, the label comes from the host. Only docs.google.com paths
         // under /spreadsheets/ are labelled as Sheets, and any other host falls through to Docs.
         var name = capture?.Slug == "gemini-workspace" ? new Uri(core.Source).Host switch

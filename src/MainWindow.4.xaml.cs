@@ -376,6 +376,8 @@ namespace Melronex.Browser
                         await core.ExecuteScriptAsync(
                             "window.__melronexSubmissionAck?.(" +
                             JsonSerializer.Serialize(submissionId) + ", true)");
+                        // Acknowledged, so the finally block sends no false acknowledgement.
+                        submissionId = null;
                     }
                 }
                 else if (json.RootElement.GetProperty("type").GetString() ==

@@ -106,11 +106,9 @@ public partial class MainWindow
                 : $"Muse：質問 {museCounts.Item1}件／回答 {museCounts.Item2}件をPCに保存／{MuseHistory.SyncStatus}（Muse履歴で確認）";
             return;
         }
-        // retryDomImages is cleared only by passes that capture images, so a pass without images
-        // does not use up a pending retry.
+        // retryDomImages is cleared only by a pass that hands images to the save below, so a pass
+        // that ends early or finds no stable turn does not use up a pending retry.
         var retryImages = captureImages && retryDomImages;
-        if (captureImages)
-            retryDomImages = false;
         var captureView = Web;
         var provider = CaptureProvider.ForUrl(captureView.CoreWebView2?.Source);
         if (provider is null)
@@ -306,7 +304,11 @@ public partial class MainWindow
                 imageRecords[turn.Key] = record;
         }
         if (imageRecords.Count > 0)
+        {
+            if (retryImages)
+                retryDomImages = false;
             await SaveAutomaticDomImagesAsync(captureView.CoreWebView2, provider, imageRecords);
+        }
         // SaveAutomaticDomImagesAsync awaits, so the page is checked again before the displayed
         // keys are updated.
         if (closed || captureView != Web || source != Web.CoreWebView2?.Source)

@@ -353,7 +353,8 @@ public partial class MainWindow
                 var okm=new Button{Content="選択"};okm.Click+=(_,_)=>source.DialogResult=true;panel.Children.Add(okm);source.Content=panel;
                 if(source.ShowDialog()!=true)return;
             // Non-empty text must be an exact yyyy-MM-dd date in the invariant culture.
-            if(cut.Text.Length!=0&&!DateOnly.TryParseExact(cut.Text.Trim(),"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out _))
+            DateOnly cutoff=default;
+            if(cut.Text.Length!=0&&!DateOnly.TryParseExact(cut.Text.Trim(),"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out cutoff))
                 throw new FormatException("除外日はyyyy-MM-ddで指定してください");
             var root=Path.GetDirectoryName(finder.FileName)??".";var candidates=BrowserFavorites.ReadEdge(finder.FileName,root,BrowserFavorites.ExternalName(root,finder.FileName),"（手動ファイル）",BrowserFavorites.ExternalPreviewLimit);
             if(by.Text.Length!=0)
@@ -367,9 +368,9 @@ public partial class MainWindow
             if(cut.Text.Length!=0)
             {
                 int before=candidates.Length;
-                // Items with an unknown date (MinValue) are kept. Only dates after 2022-01-01
-                // pass, so items from that day itself are excluded.
-                candidates=candidates.Where(c=>c.Created==DateTime.MinValue||c.Created.Date>new DateTime(2022,1,1)).ToArray();
+                // Items with an unknown date (MinValue) are kept. Only dates after the entered
+                // date pass, so items from that day itself are excluded.
+                candidates=candidates.Where(c=>c.Created==DateTime.MinValue||c.Created.Date>cutoff.ToDateTime(TimeOnly.MinValue)).ToArray();
                 byDate=before-candidates.Length;
             }
             var merge=new Window{Title="単一 Bookmarks の取込方法",Owner=dialog,Width=420,SizeToContent=SizeToContent.Height,
@@ -377,7 +378,7 @@ public partial class MainWindow
             var st=new StackPanel{Margin=new Thickness(12)};
             if(byDate>0)st.Children.Add(new TextBlock
             {
-                Text="2022-01-01 以前の項目 "+byDate.ToString()+" 件を除外しました。",
+                Text=cut.Text.Trim()+" 以前の項目 "+byDate.ToString()+" 件を除外しました。",
                 Margin=new Thickness(0,0,0,10),TextWrapping=TextWrapping.Wrap
             });
             var old=new RadioButton{Content="既存のお気に入りを維持",Margin=new Thickness(0,0,0,4)};
@@ -388,7 +389,8 @@ public partial class MainWindow
             st.Children.Add(okMerge);okMerge.Click+=(_,_)=>merge.DialogResult=true;merge.Content=st;if(merge.ShowDialog()!=true)return;
             var result=merge.DialogResult==true?BrowserFavorites.Merge(rows,candidates,update.IsChecked==true):null;
             BrowserFavorites.Save(rows);Refresh();ShowNotice((result==null?"取込は中止しました。":result.Summary+"\n重複・非対応: "+(result.SkippedDuplicate+result.SkippedUnsupported)+" 件")+"\n端末固有IDを維持し、WebViewの認証状態は移しません。");}
-            catch(Exception ex){ShowNotice("Bookmarksを取り込めません: "+ex.Message);}});
+            // Refresh reloads rows from disk and drops any partial merge.
+            catch(Exception ex){ShowNotice("Bookmarksを取り込めません: "+ex.Message);Refresh();}});
         list.SelectionChanged+=(_,_)=>detail.Text=list.SelectedItem is BrowserFavorite selected?
             selected.Bbs?BrowserFavoriteExternal.BbsDetail(selected):selected.Name+"\n"+selected.Url+"\n"+selected.Note+"\n"+(selected.IsBuiltIn?"組み込み保護、":"")+"フォルダ"+(string.IsNullOrEmpty(selected.Folder)?"未分類":selected.Folder):"";
         // Refresh fills the list before the modal dialog opens.

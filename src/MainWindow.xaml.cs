@@ -13,8 +13,8 @@ public partial class MainWindow
 {
     /// <summary>
     /// Raised by LicenseRuntime.Changed, which may fire off the UI thread, so the method re-posts
-    /// itself to the dispatcher before touching controls. Errors are swallowed because an async
-    /// void handler would otherwise crash the app.
+    /// itself to the dispatcher before touching controls. Errors are logged, not rethrown, because
+    /// an async void handler would otherwise crash the app.
     /// </summary>
     private async void UpdateLicenseFeatures()
     {
@@ -34,8 +34,9 @@ public partial class MainWindow
             UpdateSyncStatus();
             UpdateAiPromptState(null);
         }
-        catch
+        catch (Exception exception)
         {
+            SupportLog.Current.Write("LicenseFeaturesUpdateFailed", "Error", windowId, exception: exception);
         }
     }
 

@@ -303,6 +303,7 @@ public sealed class ConversationRecord
             TabId,
             LocalSessionId,
             ResponseLinks,
+            Attachments,
             LocalResponseMarkdown,
             LocalImageSourceFingerprint,
         });
@@ -389,5 +390,5 @@ public sealed class ConversationRecord
         return Normalize(turns[^1].Prompt) == Normalize(prompt);
     }
     internal static string CollapseWhitespace(string? value) =>
-        System.Text.RegularExpressions.Regex.Replace(value!, @"\s+", " ").Trim();
+        System.Text.RegularExpressions.Regex.Replace(value ?? "", @"\s+", " ").Trim();
 }

@@ -42,16 +42,18 @@ public static class MuseExports
             if (new[]{root,Path.GetDirectoryName(path),path}.Any(p=>(File.GetAttributes(p!)&FileAttributes.ReparsePoint)!=0))
                 throw new InvalidDataException("Attachment link is not supported");
             var info=new FileInfo(path);
+            // The copy is named after its attachment folder's suffix too, so files of the same name
+            // from two folders stay apart.
+            string copied=record.Id+"-"+parts[0][prefix.Length..]+"-"+parts[1]; string destination=Path.Combine(folder,copied);
+            string packageLink=Uri.EscapeDataString(folderName)+"/"+Uri.EscapeDataString(copied);
             // Limits are 100 MiB per file and 64 distinct links. The 300 MiB total below counts
-            // files already copied.
-            if (info.Length>100L*1024*1024 || links.Count>=64) throw new InvalidDataException("Attachment limit");
+            // files already copied; a file copied before is not counted again.
+            if (info.Length>100L*1024*1024 || links.Count>=64 && !links.Contains(packageLink)) throw new InvalidDataException("Attachment limit");
             long total=Directory.Exists(folder)?Directory.EnumerateFiles(folder).Sum(p=>new FileInfo(p).Length):0;
-            if (total+info.Length>300L*1024*1024) throw new InvalidDataException("Attachment total limit");
+            if (!File.Exists(destination) && total+info.Length>300L*1024*1024) throw new InvalidDataException("Attachment total limit");
             Directory.CreateDirectory(folder);
-            string copied=record.Id+"-"+parts[1]; string destination=Path.Combine(folder,copied);
             // An existing copy is reused, so an attachment linked twice is copied only once.
             if (!File.Exists(destination)) File.Copy(path,destination,false);
-            string packageLink=Uri.EscapeDataString(folderName)+"/"+Uri.EscapeDataString(copied);
             links.Add(packageLink);
             // Only PNG files are embedded as image bytes.
             if (Path.GetExtension(copied).Equals(".png",StringComparison.OrdinalIgnoreCase))

@@ -55,7 +55,7 @@ public sealed class ServerSync : IDisposable{
         // non-success. Conversation JSON times out after 20 s and attachment uploads after 3
         // minutes.
         http=new(handler??new HttpClientHandler{AllowAutoRedirect=false},handler==null){Timeout=TimeSpan.FromSeconds(20)};
-        mediaHttp=new(handler??new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromMinutes(3)};
+        mediaHttp=new(handler??new HttpClientHandler{AllowAutoRedirect=false},handler==null){Timeout=TimeSpan.FromMinutes(3)};
         autoSend=startTimer;
         if(autoSend){_=SendWorkerAsync();}
     }
@@ -186,6 +186,9 @@ public sealed class ServerSync : IDisposable{
         // and LoginAsync. A second caller returns false at once and does nothing, and the finally
         // block clears the flag.
         if(Interlocked.Exchange(ref sending,1)==1){return false;}
+        // A further pass is signalled only after the flag is cleared, so the worker's pass does
+        // not find it still set and use up the signal.
+        var resend=false;
         try{
             string? auth,server,user;
             lock(gate){auth=token;server=Server;user=UserId;}
@@ -257,12 +260,12 @@ public sealed class ServerSync : IDisposable{
                 lock(gate){File.WriteAllText(file+".ack",hash);}
                 // After 25 conversations the pass signals itself and returns false. The remaining
                 // files then go in a fresh pass with a fresh retry budget.
-                if(++count>=25){Notify("未送信データを同期中");RequestSend();return false;}
+                if(++count>=25){Notify("未送信データを同期中");resend=true;return false;}
             }
             bool pending;lock(gate){pending=Directory.GetFiles(folder,"*.json").Any(f=>!File.Exists(f+".ack") || File.ReadAllText(f+".ack")!=Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(f))));}
-            Notify(pending?"未送信あり — 自動同期を待機中":"同期済み");if(pending){RequestSend();}return false;
+            Notify(pending?"未送信あり — 自動同期を待機中":"同期済み");resend=pending;return false;
         }catch(Exception ex){Notify("同期失敗 — ローカルに保持して接続復旧時に再送");SupportLog.Current.Write("SyncFailed","Warning",null,null,null,ex);return true;}
-        finally{Interlocked.Exchange(ref sending,0);}
+        finally{Interlocked.Exchange(ref sending,0);if(resend){RequestSend();}}
     }
     public void Dispose(){shutdown.Cancel();http.Dispose();mediaHttp.Dispose();}
     sealed record LoginResult(string Token,string UserId,string DisplayName);

@@ -20,10 +20,11 @@ public static class StartupMemory
     }
     public static string? TakeNext()
     {
-        // Each file is read only once. It is deleted even if reading fails, so a damaged file
-        // cannot block every startup.
+        // Each file is read only once. It is deleted even if reading fails, and a damaged file
+        // counts as no pending service, so it cannot block every startup.
         if (!File.Exists(PendingFile)) return null;
         try { return Encoding.UTF8.GetString(Protect.Read(PendingFile)); }
+        catch { return null; }
         finally { File.Delete(PendingFile); }
     }
     public static string? Previous()

@@ -42,7 +42,7 @@ public sealed class StartupWindow : Window
         // A missing or unreadable choice falls back to "general".
         string previous = StartupMemory.Previous() ?? "general";
         // Only the free general choice starts without any sign-in.
-        if (previous == "general" && !saved.Paid) { await StartFreeAsync(); return; }
+        if (previous == "general" && !saved.Paid) { await Run(Status(), StartFreeAsync); return; }
         panel.Children.Clear(); Heading("前回の利用先で認証しています");
         TextBlock status = Status();
         await Run(status, async () => {
@@ -115,7 +115,7 @@ public sealed class StartupWindow : Window
         });
         // 「はじめる」「ログイン」を同じ高さで横に並べ、会員登録は
         // ログイン系と混同しないよう別の文言・別の行に置く。
-        ButtonRow("ログインせずに使う", () => _ = StartFreeAsync(), "ログイン", () => Site());
+        ButtonRow("ログインせずに使う", () => _ = Run(Status(), StartFreeAsync), "ログイン", () => Site());
         panel.Children.Add(new TextBlock { Text = "端末の利用確認として、PCの端末ID・アプリのバージョン・起動確認日時を送信します。会話内容・LLMの種類・メッセージ数は送信しません。シルエルに接続できない場合は、次回接続時に送ります。", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,12,0,0) });
         // The stored setting is read again each time the chooser is rebuilt.
         skip.IsChecked = EditionPreferences.Read().SkipStartup; panel.Children.Add(skip);

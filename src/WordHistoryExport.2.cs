@@ -246,9 +246,9 @@ public static class WordHistoryExport {
             var nextList = new Dictionary<int, (bool Ordered, int Id)>();
             for (int i = 0; i < lines.Length; i++) {
                 string line = lines[i], trimmed = line.TrimStart();
-                // Only image references found in images become pictures; any other image line
-                // falls through as text. An invalid PNG throws out of Write.
-                if (Regex.Match(trimmed, @"^!\[[^\]]*\]\(([^\s)]+)\)\s*$") is { Success: true } imageLine
+                // Only image references found in images and outside a code fence become pictures;
+                // any other image line falls through as text. An invalid PNG throws out of Write.
+                if (fence is null && Regex.Match(trimmed, @"^!\[[^\]]*\]\(([^\s)]+)\)\s*$") is { Success: true } imageLine
                     && images.TryGetValue(imageLine.Groups[1].Value, out var png)) {
                     body.Add(Image(png)); nextList.Clear(); continue;
                 }

@@ -31,10 +31,14 @@ public class ConversationRecordTests
         record.Save(folder);
         Assert.True(File.Exists(markdown));
         Assert.Equal(3, JsonDocument.Parse(File.ReadAllText(json)).RootElement.GetProperty("Revision").GetInt64());
+        // A change of the attachments alone is saved too.
+        record.Attachments = [new ConversationAttachment(new string('a', 64), "図.png", 3)];
+        record.Save(folder);
+        Assert.Equal(1, JsonDocument.Parse(File.ReadAllText(json)).RootElement.GetProperty("Attachments").GetArrayLength());
         // Another writer of the same record never lowers the count on disk.
         var other = new ConversationRecord { Id = record.Id, CreatedAt = record.CreatedAt, Provider = record.Provider, Prompt = "質問", Response = "別" };
         other.Save(folder);
-        Assert.Equal(4, other.Revision);
+        Assert.Equal(5, other.Revision);
     }
 
     [Fact]
@@ -51,6 +55,9 @@ public class ConversationRecordTests
         record.Save(folder);
         foreach (var file in Directory.GetFiles(folder))
             Assert.DoesNotContain(added.Trim(), File.ReadAllText(file));
+        // A prompt missing on either side is no match.
+        Assert.False(ConversationRecord.MatchesSubmittedPrompt(null, "本当の質問", "Gemini Web"));
+        Assert.False(ConversationRecord.MatchesSubmittedPrompt("本当の質問", null, "Gemini Web"));
         // The registered added prompt is stripped from a later turn that has no submission.
         Assert.Equal("別の質問", new ConversationRecord { Prompt = added + "別の質問" }.ForHistory().Prompt);
     }

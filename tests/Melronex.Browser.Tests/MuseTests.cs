@@ -89,17 +89,22 @@ public class MuseTests
     public void WriteWordCopiesALinkedAssetAndRemovesItsFolderOnFailure()
     {
         var id = Guid.NewGuid().ToString("N");
-        var assets = Path.Combine(MuseHistory.Root, id + "_attachments_0123abcd");
-        Directory.CreateDirectory(assets);
-        File.WriteAllText(Path.Combine(assets, "note.txt"), "メモ");
+        // Two attachment folders hold a file of the same name.
+        foreach (var (suffix, text) in new[] { ("0123abcd", "メモ"), ("4567cdef", "別のメモ") })
+        {
+            var assets = Path.Combine(MuseHistory.Root, id + "_attachments_" + suffix);
+            Directory.CreateDirectory(assets);
+            File.WriteAllText(Path.Combine(assets, "note.txt"), text);
+        }
         var session = MuseExports.Sessions([new MuseRecord { Id = id, Role = "assistant", Url = "https://muse.ai/c/w",
-            Text = "t", ResponseMarkdown = $"[メモ]({id}_attachments_0123abcd/note.txt)" }]).Single();
+            Text = "t", ResponseMarkdown = $"[メモ]({id}_attachments_0123abcd/note.txt) [別]({id}_attachments_4567cdef/note.txt)" }]).Single();
         var folder = TestData.NewFolder();
 
         MuseExports.WriteWord(Path.Combine(folder, "out.docx"), session);
         Assert.True(File.Exists(Path.Combine(folder, "out.docx")));
         var copied = Directory.GetDirectories(folder, "out_attachments_*").Single();
-        Assert.Equal("メモ", File.ReadAllText(Path.Combine(copied, id + "-note.txt")));
+        Assert.Equal("メモ", File.ReadAllText(Path.Combine(copied, id + "-0123abcd-note.txt")));
+        Assert.Equal("別のメモ", File.ReadAllText(Path.Combine(copied, id + "-4567cdef-note.txt")));
 
         // The asset is copied before the writer refuses a name that is not .docx.
         Assert.Throws<ArgumentException>(() => MuseExports.WriteWord(Path.Combine(folder, "bad.txt"), session));
