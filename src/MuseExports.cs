@@ -46,14 +46,15 @@ public static class MuseExports
             // from two folders stay apart.
             string copied=record.Id+"-"+parts[0][prefix.Length..]+"-"+parts[1]; string destination=Path.Combine(folder,copied);
             string packageLink=Uri.EscapeDataString(folderName)+"/"+Uri.EscapeDataString(copied);
+            bool copiedBefore=File.Exists(destination);
             // Limits are 100 MiB per file and 64 distinct links. The 300 MiB total below counts
             // files already copied; a file copied before is not counted again.
             if (info.Length>100L*1024*1024 || links.Count>=64 && !links.Contains(packageLink)) throw new InvalidDataException("Attachment limit");
             long total=Directory.Exists(folder)?Directory.EnumerateFiles(folder).Sum(p=>new FileInfo(p).Length):0;
-            if (!File.Exists(destination) && total+info.Length>300L*1024*1024) throw new InvalidDataException("Attachment total limit");
+            if (!copiedBefore && total+info.Length>300L*1024*1024) throw new InvalidDataException("Attachment total limit");
             Directory.CreateDirectory(folder);
             // An existing copy is reused, so an attachment linked twice is copied only once.
-            if (!File.Exists(destination)) File.Copy(path,destination,false);
+            if (!copiedBefore) File.Copy(path,destination,false);
             links.Add(packageLink);
             // Only PNG files are embedded as image bytes.
             if (Path.GetExtension(copied).Equals(".png",StringComparison.OrdinalIgnoreCase))
