@@ -412,10 +412,4 @@ public partial class MainWindow : Window
             var id = Text(e, "requestId"); sockets.Remove(id); if (pending.Remove(id, out var record)) { record.Finish(false); Save(record); }
         }
     }
-
-    private sealed partial class fr
-    {
-        public MainWindow avu;
-        public CoreWebView2 core;
-    }
 }
