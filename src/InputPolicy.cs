@@ -61,10 +61,10 @@ public sealed partial class InputGuard(WebView2 view)
         {
             if (!Policy.BlockFiles) return;
             // A request with no Content-Type is treated as empty and passes.
-            var t = e.Request.Headers.Contains("Content-Type") ? e.Request.Headers.GetHeader("Content-Type") : "";
+            var contentType = e.Request.Headers.Contains("Content-Type") ? e.Request.Headers.GetHeader("Content-Type") : "";
             // Matching is by case-insensitive prefix; a matched request gets an empty 403 reply
             // instead of going out.
-            if (t.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase) || t.StartsWith("application/octet-stream",StringComparison.OrdinalIgnoreCase) || t.StartsWith("image/",StringComparison.OrdinalIgnoreCase) || t.StartsWith("audio/",StringComparison.OrdinalIgnoreCase) || t.StartsWith("video/",StringComparison.OrdinalIgnoreCase) || t.StartsWith("application/pdf",StringComparison.OrdinalIgnoreCase))
+            if (contentType.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase) || contentType.StartsWith("application/octet-stream",StringComparison.OrdinalIgnoreCase) || contentType.StartsWith("image/",StringComparison.OrdinalIgnoreCase) || contentType.StartsWith("audio/",StringComparison.OrdinalIgnoreCase) || contentType.StartsWith("video/",StringComparison.OrdinalIgnoreCase) || contentType.StartsWith("application/pdf",StringComparison.OrdinalIgnoreCase))
             { e.Response = Core.Environment.CreateWebResourceResponse(new MemoryStream(), 403, "Blocked by administrator", "Content-Type: text/plain\r\n"); RejectedUploadRequests++; Blocked?.Invoke("files"); }
         };
         // Page domain events such as fileChooserOpened arrive only after Page.enable.

@@ -88,7 +88,7 @@ public partial class MainWindow
             try
             {
                 // The saved history is read off the UI thread.
-                foreach (var session in (await Task.Run(() => WordHistoryExport.Read(ConversationRecord.Folder))).Item1)
+                foreach (var session in (await Task.Run(() => WordHistoryExport.Read(ConversationRecord.Folder))).Sessions)
                     sources.Add((session.Label, string.Join("\n\n", session.Turns.Select(t => "質問：\n" + HistoryStorage.TransferText(t.Record) + "\n回答：\n" + (t.Record.ResponseMarkdown ?? t.Record.Response)))));
             }
             catch
@@ -171,20 +171,20 @@ public partial class MainWindow
             {
                 var dialog = new Wpf.Window { Owner = owner, Title = "保存するコードを選択・編集", Width = 800, Height = 560, WindowStartupLocation = Wpf.WindowStartupLocation.CenterOwner };
                 var panel = new Controls.DockPanel { Margin = new Wpf.Thickness(12) };
-                var choice = new Controls.ComboBox { ItemsSource = blocks.Select((b, i) => $"{i + 1}: {b.Item1}").ToArray(), SelectedIndex = 0 };
+                var choice = new Controls.ComboBox { ItemsSource = blocks.Select((b, i) => $"{i + 1}: {b.Language}").ToArray(), SelectedIndex = 0 };
                 Controls.DockPanel.SetDock(choice, Controls.Dock.Top);
                 panel.Children.Add(choice);
                 var save = new Controls.Button { Content = "コードをファイル保存" };
                 Controls.DockPanel.SetDock(save, Controls.Dock.Bottom);
                 panel.Children.Add(save);
-                var editor = new Controls.TextBox { Text = blocks[0].Item2, AcceptsReturn = true, AcceptsTab = true, VerticalScrollBarVisibility = Controls.ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = Controls.ScrollBarVisibility.Auto };
+                var editor = new Controls.TextBox { Text = blocks[0].Text, AcceptsReturn = true, AcceptsTab = true, VerticalScrollBarVisibility = Controls.ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = Controls.ScrollBarVisibility.Auto };
                 panel.Children.Add(editor);
                 // Switching blocks replaces the editor text, and unsaved edits to the previous
                 // block are lost.
-                choice.SelectionChanged += (_, _) => editor.Text = blocks[choice.SelectedIndex].Item2;
+                choice.SelectionChanged += (_, _) => editor.Text = blocks[choice.SelectedIndex].Text;
                 save.Click += (_, _) =>
                 {
-                    try { SaveAiFile(dialog, template, provider, request, editor.Text, false, blocks[choice.SelectedIndex].Item1); }
+                    try { SaveAiFile(dialog, template, provider, request, editor.Text, false, blocks[choice.SelectedIndex].Language); }
                     catch (Exception ex) { Wpf.MessageBox.Show(dialog, ex.Message); }
                 };
                 dialog.Content = panel;

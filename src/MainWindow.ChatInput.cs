@@ -22,7 +22,7 @@ public partial class MainWindow
     private sealed partial class AiRequestDialog
     {
         public ComboBox sourceChoice;
-        public List<(string, string)> sources;
+        public List<(string Name, string Text)> sources;
         public TextBox sourceText;
         public bool generateTemplate;
         public MainWindow owner;
@@ -42,7 +42,7 @@ public partial class MainWindow
             // A selection of -1 (nothing chosen) or an index past the list leaves the text
             // unchanged.
             if (sourceChoice.SelectedIndex >= 0 && sourceChoice.SelectedIndex < sources.Count)
-                sourceText.Text = sources[sourceChoice.SelectedIndex].Item2;
+                sourceText.Text = sources[sourceChoice.SelectedIndex].Text;
         }
 
         internal void AddCommand(string label, Func<Task> action)

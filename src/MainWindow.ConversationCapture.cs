@@ -79,7 +79,7 @@ public partial class MainWindow
     private async Task<(string Json, int Known)> RunCaptureScriptAsync(CoreWebView2 core, CaptureProvider provider)
     {
         var known = submissionRecords
-            .Where(pair => pair.Key.Item1 == core)
+            .Where(pair => pair.Key.Core == core)
             .Select(pair => new { pair.Value.SubmissionId, pair.Value.UserPrompt, pair.Value.AddedPrompt, pair.Value.SubmittedPrompt, pair.Value.PromptTemplateVersion })
             .ToArray();
         if (!SnapshotScripts.TryGetValue(provider.Script, out var script))
@@ -101,9 +101,9 @@ public partial class MainWindow
             var museView = Web.CoreWebView2;
             // This falls back to (0, 0) when there is no view or nothing has been saved for it.
             var museCounts = museView is null || !museSavedCounts.TryGetValue(museView, out var savedCounts) ? default : savedCounts;
-            CaptureStatus.Text = museCounts.Item1 + museCounts.Item2 == 0
+            CaptureStatus.Text = museCounts.User + museCounts.Assistant == 0
                 ? "Muse：会話の取得待機中（保存した会話は「Muse履歴」で確認）"
-                : $"Muse：質問 {museCounts.Item1}件／回答 {museCounts.Item2}件をPCに保存／{MuseHistory.SyncStatus}（Muse履歴で確認）";
+                : $"Muse：質問 {museCounts.User}件／回答 {museCounts.Assistant}件をPCに保存／{MuseHistory.SyncStatus}（Muse履歴で確認）";
             return;
         }
         // retryDomImages is cleared only by a pass that hands images to the save below, so a pass
@@ -196,7 +196,7 @@ public partial class MainWindow
                 // one record matches, so duplicate prompts stay unlinked, and the link is marked
                 // PreparedUnconfirmed.
                 var candidates = submissionRecords
-                    .Where(pair => pair.Key.Item1 == captureView.CoreWebView2 && pair.Value.SubmittedPrompt == turn.Prompt)
+                    .Where(pair => pair.Key.Core == captureView.CoreWebView2 && pair.Value.SubmittedPrompt == turn.Prompt)
                     .Select(pair => pair.Value)
                     .ToArray();
                 if (candidates.Length == 1)
@@ -240,7 +240,7 @@ public partial class MainWindow
                     {
                         // History is read from disk once, on first need, and then reused from
                         // savedChatGptRecords.
-                        savedChatGptRecords ??= HistoryStorage.Read(ConversationRecord.Folder).Item1.Where(r => r.Provider == "ChatGPT Web").ToList();
+                        savedChatGptRecords ??= HistoryStorage.Read(ConversationRecord.Folder).Records.Where(r => r.Provider == "ChatGPT Web").ToList();
                         // usedChatGptRecords stops two turns with the same prompt in one session
                         // from both claiming the same saved record.
                         savedRecord = savedChatGptRecords.FirstOrDefault(r => ConversationRecord.SessionIdFromUrl(r.Url) == remoteSession && r.Prompt == turn.Prompt && !usedChatGptRecords.Contains(r.Id));

@@ -285,10 +285,10 @@ public partial class MainWindow
                         status = MuseHistory.SyncStatus
                     });
                 }
-                var saved = (snapshot.Messages.Count(m => m.Role == "user"), snapshot.Messages.Count(m => m.Role == "assistant"));
+                var saved = (User: snapshot.Messages.Count(m => m.Role == "user"), Assistant: snapshot.Messages.Count(m => m.Role == "assistant"));
                 if (!museSavedCounts.TryGetValue(core, out var previous) || previous != saved)
                 {
-                    SupportLog.Current.Write("MuseCaptureSaved", "Information", windowId, detail: new { user = saved.Item1, assistant = saved.Item2 });
+                    SupportLog.Current.Write("MuseCaptureSaved", "Information", windowId, detail: new { user = saved.User, assistant = saved.Assistant });
                 }
                 museSavedCounts[core] = saved;
                 // Media is collected only for the displayed view and only once an assistant
@@ -494,10 +494,10 @@ public partial class MainWindow
         {
             try
             {
-                using var event_ = JsonDocument.Parse(args.WebMessageAsJson);
-                var e = event_.RootElement;
-                if (e.TryGetProperty("type", out var sendFailure)
-                    && sendFailure.GetString() == "melronex-prompt-send-failed")
+                using var message = JsonDocument.Parse(args.WebMessageAsJson);
+                var e = message.RootElement;
+                if (e.TryGetProperty("type", out var type)
+                    && type.GetString() == "melronex-prompt-send-failed")
                 {
                     ShowNotice(PromptTestFailure(e));
                 }

@@ -45,7 +45,7 @@ namespace Melronex.Browser
                 }
                 else if (json.RootElement.GetProperty("type").GetString() == "melronex-send-prompt")
                 {
-                    var submittedText = json.RootElement.GetProperty("id").GetString();
+                    var sendId = json.RootElement.GetProperty("id").GetString();
                     // The URL at request time. Comparing it with core.Source after each await
                     // stops input from reaching a page the view has since navigated to.
                     var sourceAtRequest = args.Source;
@@ -57,8 +57,8 @@ namespace Melronex.Browser
                         // nativeSent false.
                         if (
                             !provider.NativeMouseSend
-                            || submittedText is null
-                            || submittedText.Length is <= 0 or > 100
+                            || sendId is null
+                            || sendId.Length is <= 0 or > 100
                             || !CaptureProvider.AllowsPromptContinuation(
                                 sourceAtRequest,
                                 core.Source)
@@ -73,7 +73,7 @@ namespace Melronex.Browser
                         using var target = JsonDocument.Parse(
                             await core.ExecuteScriptAsync(
                                 "window.__melronexSendTarget?.(" +
-                                JsonSerializer.Serialize(submittedText) +
+                                JsonSerializer.Serialize(sendId) +
                                 ")")
                         );
                         if (target.RootElement.ValueKind is JsonValueKind.Object
@@ -163,7 +163,7 @@ namespace Melronex.Browser
                         windowId,
                         detail: new {
                             provider = provider.Slug,
-                            sentText = submittedText,
+                            sentText = sendId,
                             nativeSent,
                             navigationContinued = sourceAtRequest != core.Source
                                 && CaptureProvider.AllowsPromptContinuation(
@@ -174,7 +174,7 @@ namespace Melronex.Browser
                     {
                         await core.ExecuteScriptAsync(
                             "window.__melronexSentPrompt?.(" +
-                            JsonSerializer.Serialize(submittedText) +
+                            JsonSerializer.Serialize(sendId) +
                             $", {(nativeSent ? "true" : "false")})");
                     }
                 }

@@ -135,9 +135,9 @@ public partial class MainWindow
     {
         try
         {
-            var list=MuseHistory.IsMuse(Web.CoreWebView2?.Source);
-            string path=list?MuseHistory.Root:ConversationRecord.Folder;
-            Directory.CreateDirectory(path);if(list)MuseHistory.EnsureMarkdownFiles();
+            var muse=MuseHistory.IsMuse(Web.CoreWebView2?.Source);
+            string path=muse?MuseHistory.Root:ConversationRecord.Folder;
+            Directory.CreateDirectory(path);if(muse)MuseHistory.EnsureMarkdownFiles();
             Process.Start(new ProcessStartInfo(path){ UseShellExecute=true });
         }catch(Exception ex){CaptureStatus.Text="保存先を開けません: "+ex.Message;}
     }
@@ -346,26 +346,26 @@ public partial class MainWindow
                     WindowStartupLocation=WindowStartupLocation.CenterOwner,ResizeMode=ResizeMode.NoResize};
                 var panel=new StackPanel{Margin=new Thickness(12)};
                 panel.Children.Add(new TextBlock{Text="各取込元には「このバージョン以前」と 2022-01-01 以前の除外条件があります。"});
-                var by=new TextBox{Width=420};var cut=new TextBox{Width=120,Text="2022-01-01"};
-                panel.Children.Add(new TextBlock{Text="このバージョン以前（例: v1.1.21・空欄は全件）",Margin=new Thickness(0,10,0,0)});panel.Children.Add(by);
-                panel.Children.Add(new TextBlock{Text="2022-01-01 以前の除外日",Margin=new Thickness(0,10,0,0)});panel.Children.Add(cut);
+                var versionBox=new TextBox{Width=420};var cutoffBox=new TextBox{Width=120,Text="2022-01-01"};
+                panel.Children.Add(new TextBlock{Text="このバージョン以前（例: v1.1.21・空欄は全件）",Margin=new Thickness(0,10,0,0)});panel.Children.Add(versionBox);
+                panel.Children.Add(new TextBlock{Text="2022-01-01 以前の除外日",Margin=new Thickness(0,10,0,0)});panel.Children.Add(cutoffBox);
                 BrowserFavorites.AddVersions(panel,source,"Bookmarks");
                 var okm=new Button{Content="選択"};okm.Click+=(_,_)=>source.DialogResult=true;panel.Children.Add(okm);source.Content=panel;
                 if(source.ShowDialog()!=true)return;
             // Non-empty text must be an exact yyyy-MM-dd date in the invariant culture.
             DateOnly cutoff=default;
-            if(cut.Text.Length!=0&&!DateOnly.TryParseExact(cut.Text.Trim(),"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out cutoff))
+            if(cutoffBox.Text.Length!=0&&!DateOnly.TryParseExact(cutoffBox.Text.Trim(),"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out cutoff))
                 throw new FormatException("除外日はyyyy-MM-ddで指定してください");
             var root=Path.GetDirectoryName(finder.FileName)??".";var candidates=BrowserFavorites.ReadEdge(finder.FileName,root,BrowserFavorites.ExternalName(root,finder.FileName),"（手動ファイル）",BrowserFavorites.ExternalPreviewLimit);
-            if(by.Text.Length!=0)
+            if(versionBox.Text.Length!=0)
             {
                 // Version labels get a "v" prefix and are compared without regard to case against
                 // each candidate's SourceVersion.
-                var allowed=new HashSet<string>(BrowserFavoriteExternal.CompatibleVersions(by.Text).OrderByDescending(v=>v).Select(v=>"v"+v),StringComparer.OrdinalIgnoreCase);
+                var allowed=new HashSet<string>(BrowserFavoriteExternal.CompatibleVersions(versionBox.Text).OrderByDescending(v=>v).Select(v=>"v"+v),StringComparer.OrdinalIgnoreCase);
                 candidates=candidates.Where(c=>allowed.Contains(c.SourceVersion)).ToArray();
             }
             int byDate=0;
-            if(cut.Text.Length!=0)
+            if(cutoffBox.Text.Length!=0)
             {
                 int before=candidates.Length;
                 // Items with an unknown date (MinValue) are kept. Only dates after the entered
@@ -378,7 +378,7 @@ public partial class MainWindow
             var st=new StackPanel{Margin=new Thickness(12)};
             if(byDate>0)st.Children.Add(new TextBlock
             {
-                Text=cut.Text.Trim()+" 以前の項目 "+byDate.ToString()+" 件を除外しました。",
+                Text=cutoffBox.Text.Trim()+" 以前の項目 "+byDate.ToString()+" 件を除外しました。",
                 Margin=new Thickness(0,0,0,10),TextWrapping=TextWrapping.Wrap
             });
             var old=new RadioButton{Content="既存のお気に入りを維持",Margin=new Thickness(0,0,0,4)};

@@ -297,7 +297,7 @@ public partial class MainWindow
     private readonly Dictionary<string, (string Fingerprint, long Tick)> imageAttempts = [];
     private readonly Dictionary<CoreWebView2, InputGuard> inputGuards = [];
     private readonly SemaphoreSlim inputPolicyGate = new(1, 1);
-    private readonly Dictionary<CoreWebView2, (int Messages, int Files)> museSavedCounts = [];
+    private readonly Dictionary<CoreWebView2, (int User, int Assistant)> museSavedCounts = [];
     private readonly Dictionary<CoreWebView2, (string Key, long Started)> museMediaAttempts = [];
     private readonly Dictionary<CoreWebView2, string> museStorageStates = [];
     private readonly Dictionary<(CoreWebView2 Core, string Conversation), ConversationRecord> submissionRecords = [];
@@ -407,8 +407,8 @@ public partial class MainWindow
             return;
         try
         {
-            foreach (CoreWebView2 profile in promptModeScripts.Keys.ToArray())
-                await SetPromptModeAsync(profile);
+            foreach (CoreWebView2 core in promptModeScripts.Keys.ToArray())
+                await SetPromptModeAsync(core);
         }
         catch (Exception exception)
         {

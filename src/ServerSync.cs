@@ -299,13 +299,13 @@ public sealed class ServerSync : IDisposable{
             lock(gate){if(!CanUseCloud() || token!=auth || Server!=server || UserId!=user){return 401;}}
             var asset=ServerAttachments.AssetPath(queue,record.Id,attachment.Sha256);
             if(File.Exists(asset+".ack") && File.ReadAllText(asset+".ack")==attachment.Sha256){continue;}
-            using var bytes=File.OpenRead(asset);
-            if(bytes.Length!=attachment.Size || Convert.ToHexString(await SHA256.HashDataAsync(bytes)).ToLowerInvariant()!=attachment.Sha256){throw new InvalidDataException("Muse attachment changed");}
-            bytes.Position=0;
+            using var stream=File.OpenRead(asset);
+            if(stream.Length!=attachment.Size || Convert.ToHexString(await SHA256.HashDataAsync(stream)).ToLowerInvariant()!=attachment.Sha256){throw new InvalidDataException("Muse attachment changed");}
+            stream.Position=0;
             using var upload=new HttpRequestMessage(HttpMethod.Post,server+"hooks/browser/attachments/"+record.Id+"/"+attachment.Sha256);
             AuthorizeRequest?.Invoke(upload,false);
             upload.Headers.Authorization=new AuthenticationHeaderValue("Bearer",auth);
-            upload.Content=new StreamContent(bytes);
+            upload.Content=new StreamContent(stream);
             upload.Content.Headers.ContentType=new MediaTypeHeaderValue("application/octet-stream");
             using var uploaded=await mediaHttp.SendAsync(upload,shutdown.Token);
             if(!uploaded.IsSuccessStatusCode){return (int)uploaded.StatusCode;}

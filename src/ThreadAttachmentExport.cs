@@ -24,17 +24,17 @@ public static class ThreadAttachmentExport
                 var markdownHref="("+href+")";
                 if(markdown.Contains(markdownHref,StringComparison.Ordinal))
                 {
-                    var path2=file.Key is null || file.Error is not null?null:cache.Resolve(file.Key);
+                    var cached=file.Key is null || file.Error is not null?null:cache.Resolve(file.Key);
                     // A missing key, a recorded error or an unresolved cache entry becomes a
                     // notice rather than failing the export.
-                    if(path2 is null) markdown=markdown.Replace(markdownHref,"（添付ファイルを取得できませんでした）");
+                    if(cached is null) markdown=markdown.Replace(markdownHref,"（添付ファイルを取得できませんでした）");
                     else
                     {
                         // The counter keeps names distinct when attachments share a name, as in
                         // file-001-report.pdf.
                         var fileName="file-"+(++index).ToString("D3")+"-"+GeneratedFileCache.SafeName(file.Name);
                         if(!created){ Directory.CreateDirectory(folder); created=true; }
-                        File.Copy(path2,Path.Combine(folder,fileName),false);
+                        File.Copy(cached,Path.Combine(folder,fileName),false);
                         markdown=markdown.Replace(markdownHref,"("+Uri.EscapeDataString(folderName)+"/"+Uri.EscapeDataString(fileName)+")");
                     }
                 }
