@@ -16,7 +16,7 @@ public partial class MainWindow
         /// script, so the script receives it as a literal. The script's result is parsed as JSON.
         /// </summary>
         internal async Task<JsonDocument> Run(object request) =>
-            JsonDocument.Parse(await core.ExecuteScriptAsync(BrowserScripts.HistoryInsert().Replace("__MELRONEX_HISTORY_REQUEST__", JsonSerializer.Serialize<object>(request))));
+            JsonDocument.Parse(await core.ExecuteScriptAsync(BrowserScripts.HistoryInsert().Replace("__MELRONEX_HISTORY_REQUEST__", JsonSerializer.Serialize(request))));
     }
 
     private sealed partial class AiRequestDialog

@@ -57,7 +57,6 @@ public partial class MainWindow
         try
         {
             e.Handled = true;
-            popup = null;
             if (e.Uri == "about:blank" || BrowserAddress.TryParse(e.Uri, out _))
             {
                 popup = new MainWindow { suppliedByOpener = true };

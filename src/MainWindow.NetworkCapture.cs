@@ -274,8 +274,7 @@ public partial class MainWindow : Window
             NetworkConversation? record = null;
             try
             {
-                var parameters = e.ParameterObjectAsJson;
-                using var doc = JsonDocument.Parse(parameters);
+                using var doc = JsonDocument.Parse(e.ParameterObjectAsJson);
                 var id = Text(doc.RootElement, "requestId");
                 // Removing the record first makes this handler its only owner, and a repeated
                 // event for the same id returns here.

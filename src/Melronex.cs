@@ -330,10 +330,9 @@ public sealed class ConversationRecord
         Revision += 1;
         disk.UpdatedAt = UpdatedAt;
         disk.Revision = Revision;
-        var file = Path.Combine(folder, $"{FilePrefix}-{CreatedAt:yyyyMMdd-HHmmss}-{Id}.json");
         // Writing to a temporary file, flushing it to disk and then moving it means readers never
         // see a half-written JSON file.
-        var temporary = file + ".tmp";
+        var temporary = stableFile + ".tmp";
         var bytes = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(disk, new System.Text.Json.JsonSerializerOptions { WriteIndented = true,
             DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(
@@ -343,8 +342,8 @@ public sealed class ConversationRecord
             stream.Write(bytes);
             stream.Flush(flushToDisk: true);
         }
-        File.Move(temporary, file, overwrite: true);
-        var markdownFile = Path.ChangeExtension(file, ".md");
+        File.Move(temporary, stableFile, overwrite: true);
+        var markdownFile = Path.ChangeExtension(stableFile, ".md");
         File.WriteAllText(markdownFile + ".tmp", Markdown(), new System.Text.UTF8Encoding(false));
         File.Move(markdownFile + ".tmp", markdownFile, overwrite: true);
         // Set only after both files are written, so a failed save is retried in full next time.

@@ -189,9 +189,8 @@ public sealed class NetworkConversation {
         if (Provider == "gemini") { ReadGeminiRequest(body); return; }
         if (Parse(body) is not JsonObject n) return;
         ConversationId = S(n["conversation_id"]) ?? S(n["conversationId"]) ?? ConversationId;
-        string? provider = Provider;
-        if (provider == "chatgpt") ReadChatGptRequest(n);
-        else if (provider == "copilot") ReadCopilotRequest(n);
+        if (Provider == "chatgpt") ReadChatGptRequest(n);
+        else if (Provider == "copilot") ReadCopilotRequest(n);
     }
     public void ReadResponse(string body) {
         if (Parse(body) is { } n) ReadNode(n);
@@ -207,9 +206,8 @@ public sealed class NetworkConversation {
         if (Provider == "gemini") { ReadGeminiResponse(n); return; }
         if (n is not JsonObject o) return;
         ConversationId = S(o["conversation_id"]) ?? S(o["conversationId"]) ?? ConversationId;
-        string? provider = Provider;
-        if (provider == "chatgpt") ReadChatGptResponse(o);
-        else if (provider == "copilot") ReadCopilotResponse(o);
+        if (Provider == "chatgpt") ReadChatGptResponse(o);
+        else if (Provider == "copilot") ReadCopilotResponse(o);
     }
     public void Finish(bool success) {
         // A failed transfer is always "Interrupted". Otherwise both prompt and response must be

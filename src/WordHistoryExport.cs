@@ -23,7 +23,7 @@ public static class WordHistoryExport {
                 // leaveOpen is true so that disposing the archive writes the zip central directory
                 // while the stream stays open for Flush(true).
                 using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
-                    new WordHistoryExport.WordDocument(images, localLinks).Write(zip, new WordHistorySession("artifact", provider,
+                    new WordDocument(images, localLinks).Write(zip, new WordHistorySession("artifact", provider,
                         [new WordHistoryTurn(new ConversationRecord { Provider = provider }, markdown)]), title);
                 stream.Flush(true);
             }
