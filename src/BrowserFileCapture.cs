@@ -108,9 +108,9 @@ public sealed class BrowserFileCapture:IDisposable{
  // State is called directly once in case the transfer finished before the handlers were attached.
  e.Handled=true;operation=e.DownloadOperation;stage="transfer";operation.StateChanged+=State;operation.BytesReceivedChanged+=Progress;State(null,EventArgs.Empty);}catch(Exception ex){Trace("GeneratedFileDownloadSetupFailed",exception:ex,level:"Warning");download.TrySetException(ex);}}
  /// <summary>
- /// 104857600 bytes is 100 MiB. Past that size the transfer is cancelled and the attempt fails.
+ /// Past the cache's MaximumBytes (100 MiB) the transfer is cancelled and the attempt fails.
  /// </summary>
- private void Progress(object? sender,object? e){if(operation?.BytesReceived>104857600L){stage="size-limit";Trace("GeneratedFileSizeLimit",new{operation.BytesReceived,Limit=104857600L},level:"Warning");operation.Cancel();download?.TrySetException(new InvalidDataException());}}
+ private void Progress(object? sender,object? e){if(operation?.BytesReceived>GeneratedFileCache.MaximumBytes){stage="size-limit";Trace("GeneratedFileSizeLimit",new{operation.BytesReceived,Limit=GeneratedFileCache.MaximumBytes},level:"Warning");operation.Cancel();download?.TrySetException(new InvalidDataException());}}
  private void State(object? sender,object? e){Trace("GeneratedFileDownloadState",new{State=operation?.State.ToString(),InterruptReason=operation?.InterruptReason.ToString(),operation?.BytesReceived,operation?.TotalBytesToReceive});if(operation?.State==CoreWebView2DownloadState.Completed&&key!=null)download?.TrySetResult(key);else if(operation?.State==CoreWebView2DownloadState.Interrupted)download?.TrySetException(new IOException());}
  private void Reply(string id,string? savedKey,string? error){if(!disposed)try{core.PostWebMessageAsJson(JsonSerializer.Serialize(new{type="melronex-generated-file-result",nonce=Nonce,id,key=savedKey,error}));}catch(Exception ex){Trace("GeneratedFileReplyFailed",exception:ex,level:"Warning",requestId:id);}}
  /// <summary>

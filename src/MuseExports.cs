@@ -49,7 +49,7 @@ public static class MuseExports
             bool copiedBefore=File.Exists(destination);
             // Limits are 100 MiB per file and 64 distinct links. The 300 MiB total below counts
             // files already copied; a file copied before is not counted again.
-            if (info.Length>100L*1024*1024 || links.Count>=64 && !links.Contains(packageLink)) throw new InvalidDataException("Attachment limit");
+            if (info.Length>ServerAttachments.MaximumBytes || links.Count>=64 && !links.Contains(packageLink)) throw new InvalidDataException("Attachment limit");
             long total=Directory.Exists(folder)?Directory.EnumerateFiles(folder).Sum(p=>new FileInfo(p).Length):0;
             if (!copiedBefore && total+info.Length>300L*1024*1024) throw new InvalidDataException("Attachment total limit");
             Directory.CreateDirectory(folder);

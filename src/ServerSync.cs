@@ -234,9 +234,9 @@ public sealed class ServerSync : IDisposable{
                     var asset=ServerAttachments.AssetPath(folder,record.Id,attachment.Sha256);
                     if(File.Exists(asset+".ack") && File.ReadAllText(asset+".ack")==attachment.Sha256){continue;}
                     using var stream=File.OpenRead(asset);
-                    // 104_857_600 bytes is 100 × 1024 × 1024, or 100 MiB. The size, the cap and
-                    // the content hash must all match the queued metadata before upload.
-                    if(stream.Length!=attachment.Size || stream.Length>104_857_600 || Convert.ToHexString(await SHA256.HashDataAsync(stream)).ToLowerInvariant()!=attachment.Sha256){throw new InvalidDataException("Attachment changed");}
+                    // The size, the 100 MiB cap and the content hash must all match the queued
+                    // metadata before upload.
+                    if(stream.Length!=attachment.Size || stream.Length>ServerAttachments.MaximumBytes || Convert.ToHexString(await SHA256.HashDataAsync(stream)).ToLowerInvariant()!=attachment.Sha256){throw new InvalidDataException("Attachment changed");}
                     // Hashing read the stream to its end, so it is rewound before being sent as
                     // the body.
                     stream.Position=0;
